@@ -12,6 +12,7 @@ namespace AICompanionMod
     /// </summary>
     internal sealed class Companion
     {
+        public const string HomeRegion = "Other";   // companions are nobody's villagers
         public readonly long Owner;
         public readonly string NpcName;
         public readonly bool IsHostOwn;   // the host friend's own companion
@@ -154,10 +155,10 @@ namespace AICompanionMod
         public readonly Dictionary<string, string> _romanceStatusCache = new(System.StringComparer.OrdinalIgnoreCase);
         public readonly Queue<KeyValuePair<string, string>> _pendingRomanceEvents = new();
 
-        public Companion(long owner, string npcName, bool isHostOwn, long carrier, string friendName)
+        public Companion(long owner, string npcName, bool isHostOwn, long carrier, string friend)
         {
             Owner = owner; NpcName = npcName; IsHostOwn = isHostOwn;
-            Carrier = carrier; FriendName = friendName; IsFake = friendName != null;
+            Carrier = carrier; FriendName = friend; IsFake = friend != null;
         }
 
         /// <summary>The farmer this copy stands next to. Fake copies follow the carrier's

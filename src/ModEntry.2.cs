@@ -156,7 +156,7 @@ namespace AICompanionMod
             c.pendingResponseTrigger = next.Item2;
         }
 
-        private void RequestFor(Companion c, string type, string giftItem, string customContent = null, object extraData = null)
+        private void RequestFor(Companion c, string type, string giftItem = null, string customContent = null, object extraData = null)
         {
             if (c == null || c.isPaused)
                 return;
@@ -171,7 +171,7 @@ namespace AICompanionMod
                 catch (Exception e) { Monitor.Log("[AI请求异常] " + type + ": " + e.Message, LogLevel.Error); }
             });
         }
-        public void SafeRequestAI(string type, string giftItem, string customContent = null, object extraData = null) => World.Event(type, giftItem, customContent, extraData);
+        public void SafeRequestAI(string type, string giftItem = null, string customContent = null, object extraData = null) => World.Event(type, giftItem, customContent, extraData);
 
         private void ProcessAIResponse(Companion c, AIResponse data)
         {

@@ -86,7 +86,6 @@ namespace AICompanionMod
 
     public partial class ModEntry : Mod
     {
-        private const double FISHING_BITE_CHANCE = 0.7;
         private readonly Dictionary<string, Chest> backpackWrappers = new();
 
         private void ResolveFishingTask(Companion c)
@@ -265,7 +264,7 @@ namespace AICompanionMod
         private const double FISHING_MIN_SFX_INTERVAL_MINUTES = 5;
 
         // 出门目的地：名称 → 地点与时间参数
-        private static readonly Dictionary<string, (string Start, string Away, int RouteMin, int WaitMin)> OutingPlaces = new()
+        private static readonly Dictionary<string, (string locName, string display, int openTime, int closeTime)> OutingPlaces = new()
         {
             ["town"] = ("Town", "town", 600, 2600),
             ["beach"] = ("Beach", "beach", 600, 2600),

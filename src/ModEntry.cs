@@ -54,7 +54,7 @@ namespace AICompanionMod
         // Collection magnetism resting. A companion who was turned down for
         // backpack space stops collecting anything until this expires.
         private const int MagnetRestTicks = 600; // 10 s
-        private const string BACKPACK_GLOBAL_ID = "RENVEDOR.CompanionBackpack";
+        private const string BACKPACK_GLOBAL_ID = "KOA.CompanionBackpack";
         private const double AWAITING_AI_TIMEOUT_SEC = 120.0;
         private string _serverDisplayName;
         private bool _configRooted;

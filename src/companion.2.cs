@@ -638,7 +638,7 @@ namespace AICompanionMod
 
             string haul = LandUnseenCatch(c, npc, c.outingStartTime, null);
             if (haul != null)
-                Screen.Say("outing.fish-haul", new { name = c.DisplayName, what = haul }, "LightYellow");
+                Screen.Say("outing.fish-haul", new { name = c.DisplayName, fish = haul }, "LightYellow");
 
             c.isOuting = false;
             c.outingFishingTrip = false;

@@ -204,7 +204,7 @@ namespace AICompanionMod
         }
 
         // Polling diff of the companion's farmer's relationships.
-        private void ScanRomanceChanges(Companion c, bool silent = false)
+        private void ScanRomanceChanges(Companion c, bool firstScan = false)
         {
             try
             {
@@ -221,7 +221,7 @@ namespace AICompanionMod
                     c._romanceStatusCache.TryGetValue(npcName, out string previous);
                     if (previous == key) continue;
                     c._romanceStatusCache[npcName] = key;
-                    if (silent || !c._romanceBaselineReady) continue;   // first sight of this pair is not an event
+                    if (firstScan || !c._romanceBaselineReady) continue;   // first sight of this pair is not an event
                     string type = null;
                     if (key == "Dating") type = "npc_dating_start";
                     else if (key == "Engaged") type = "npc_engaged";
@@ -557,49 +557,7 @@ namespace AICompanionMod
 
             Task.Run(async () =>
             {
-                while (true)
-                {
-                    try
-                    {
-                        using var resp = await client.GetAsync(pollUrl);
-                        if (resp.IsSuccessStatusCode)
-                        {
-                            var json = await resp.Content.ReadAsStringAsync();
-                            var stt = Newtonsoft.Json.JsonConvert.DeserializeObject<SttResult>(json);
-                            if (stt != null && !string.IsNullOrEmpty(stt.text))
-                            {
-                                Monitor.Log($"[STT] 收到: source={stt.source} text='{stt.text}'", LogLevel.Info);
-                                if (Game1.player.currentLocation != null)
-                                {
-                                    bool handled = false;
-                                    foreach (var c in Companions.All)
-                                    {
-                                        List<NPC> characters = c.Who != null
-                                            ? new List<NPC> { KissModCompat.GetFallbackCompanion(c.Who) }
-                                            : Game1.player.currentLocation.characters.ToList();
-                                        foreach (var npc in characters)
-                                        {
-                                            if (npc.Name == c.NpcName || npc.Name == c.OriginalName)
-                                            {
-                                                var farmer = c.Who ?? Game1.player;
-                                                c.pendingResponse = null;
-                                                c.userInput = stt.text;   // source decides text-only rendering
-                                                c.PendingCheat = Side.RequestCheat(farmer);
-                                                Monitor.Log($"[STT] → AI ({npc.displayName}): source={stt.source} '{stt.text}'", LogLevel.Info);
-                                                RequestFor(c, "player_requested_interaction");
-                                                handled = true;
-                                                break;
-                                            }
-                                        }
-                                        if (handled) break;
-                                    }
-                                }
-                            }
-                        }
-                    }
-                    catch (Exception ex) { Monitor.Log($"[STT] 轮询失败: {ex.Message}", LogLevel.Trace); }
-                    await Task.Delay(1000);
-                }
+                await new SttPoller { owner = this, pollUrl = pollUrl }.PollAsync();
             });
         }
 

@@ -134,7 +134,7 @@ namespace AICompanionMod
             c.isFollowing = true;
             ResetExtendedAnimation(c, npc);
             npc.Sprite.StopAnimation();
-            RequestFor(c, "work_done", workType: type);
+            RequestFor(c, "work_done", null, null, type);
             Screen.Emote(c.NpcName, 32);
         }
 

@@ -74,7 +74,7 @@ namespace AICompanionMod
 
             helper.Events.GameLoop.ReturnedToTitle += delegate(object _, ReturnedToTitleEventArgs e)
             {
-                if (Side.Screen != Side.ScreenMode.Local)
+                if (Side.Screen != 0)
                 {
                     // Instance only: the brain is shared and may still be serving other connected screens.
                     BrainClient.ResetScreen();

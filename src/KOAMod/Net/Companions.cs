@@ -252,10 +252,10 @@ namespace AICompanionMod.Net
 
         static bool GuestsMayCome => !overnight && !Game1.newDay;
 
-        public static void SeatGuestsAgain(bool morning = false)
+        public static void SeatGuestsAgain(bool broadcast = false)
         {
             // Morning: the new day lets guests come again.
-            if (morning) overnight = false;
+            if (broadcast) overnight = false;
 
             if (!GuestsMayCome) return;
             foreach (var c in All)

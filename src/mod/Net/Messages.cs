@@ -5,7 +5,7 @@ namespace AICompanionMod.Net
     /// <summary>What a machine says about itself when it arrives.</summary>
     internal class HelloMsg
     {
-        public bool renvedorAlive;
+        public bool koaAlive;
         public string name;
         public string companion;
         public string gender;

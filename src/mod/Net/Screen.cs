@@ -38,12 +38,12 @@ namespace AICompanionMod.Net
             if (toPartnerOnly)
             {
                 // One player's screen: a fake owner's goes to his carrier.
-                ToScreenOf(c, msg, "renvedor:line", m => ModEntry.Instance?.OnLine(m), carrierToo: true);
+                ToScreenOf(c, msg, "koa:line", m => ModEntry.Instance?.OnLine(m), carrierToo: true);
                 return;
             }
 
             ModEntry.Instance?.OnLine(msg);
-            ToPeers(msg, "renvedor:line");
+            ToPeers(msg, "koa:line");
         }
 
         /// <summary>A note on the game's own speech box.</summary>
@@ -55,7 +55,7 @@ namespace AICompanionMod.Net
                 text = text, note = true,
             };
 
-            ToScreenOf(c, msg, "renvedor:line", m => ModEntry.Instance?.OnLine(m), carrierToo: true);
+            ToScreenOf(c, msg, "koa:line", m => ModEntry.Instance?.OnLine(m), carrierToo: true);
         }
 
         public static void Say(string key, object tokens, string color)
@@ -63,7 +63,7 @@ namespace AICompanionMod.Net
             var msg = new SayMsg { key = key, args = Tokens(tokens), color = color };
 
             ModEntry.Instance?.OnSay(msg);
-            ToPeers(msg, "renvedor:say");
+            ToPeers(msg, "koa:say");
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace AICompanionMod.Net
             if (Side.Single) return;
 
             if (partner != 0 && !whoseClick)
-                net.SendMessage(ours, "renvedor:say", new[] { modId }, new[] { partner });
+                net.SendMessage(ours, "koa:say", new[] { modId }, new[] { partner });
 
             long[] rest = Game1.getOnlineFarmers()
                 .Select(f => f.UniqueMultiplayerID)
@@ -93,13 +93,13 @@ namespace AICompanionMod.Net
                 .ToArray();
 
             if (rest.Length > 0)
-                net.SendMessage(theirs, "renvedor:say", new[] { modId }, rest);
+                net.SendMessage(theirs, "koa:say", new[] { modId }, rest);
         }
 
         public static void SayTo(Companion c, string key, object tokens, string color)
         {
             ToScreenOf(c, new SayMsg { key = key, args = Tokens(tokens), color = color },
-                      "renvedor:say", m => ModEntry.Instance?.OnSay(m), carrierToo: true);
+                      "koa:say", m => ModEntry.Instance?.OnSay(m), carrierToo: true);
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace AICompanionMod.Net
 
             if (Side.IsOwner(player)) { ModEntry.Instance?.OnSay(msg); return; }
 
-            net.SendMessage(msg, "renvedor:say", new[] { modId }, new[] { player });
+            net.SendMessage(msg, "koa:say", new[] { modId }, new[] { player });
         }
 
         public static void Emote(string npc, int emote)
@@ -120,7 +120,7 @@ namespace AICompanionMod.Net
             var msg = new EmoteMsg { npc = npc, emote = emote };
 
             ModEntry.Instance?.OnEmote(msg);
-            ToPeers(msg, "renvedor:emote");
+            ToPeers(msg, "koa:emote");
         }
 
         /// <summary>Whether a companion is thinking, on every screen.</summary>
@@ -129,14 +129,14 @@ namespace AICompanionMod.Net
             var msg = new ThinkingMsg { npc = c.NpcName, on = on };
 
             ModEntry.Instance?.OnThinking(msg);
-            ToPeers(msg, "renvedor:thinking");
+            ToPeers(msg, "koa:thinking");
         }
 
         /// <summary>The roster, taken here and sent to everyone else.</summary>
         public static void Roster(RosterMsg m)
         {
             Party.Apply(m);
-            ToPeers(m, "renvedor:roster");
+            ToPeers(m, "koa:roster");
         }
 
         /// <summary>
@@ -151,13 +151,13 @@ namespace AICompanionMod.Net
                 momentsNotice = momentsNotice, diagnostic = diagnostic,
             };
 
-            ToScreenOf(c, msg, "renvedor:voice", m => ModEntry.Instance?.OnVoice(m), carrierToo: true);
+            ToScreenOf(c, msg, "koa:voice", m => ModEntry.Instance?.OnVoice(m), carrierToo: true);
         }
 
         /// <summary>Something done on the owner's own screen, such as handing over an item.</summary>
         public static void Effect(Companion c, string kind, string arg = null)
         {
-            ToScreenOf(c, new EffectMsg { kind = kind, arg = arg }, "renvedor:effect",
+            ToScreenOf(c, new EffectMsg { kind = kind, arg = arg }, "koa:effect",
                        m => ModEntry.Instance?.OnEffect(m));
         }
 
@@ -170,12 +170,12 @@ namespace AICompanionMod.Net
                 following = c.isFollowing,
             };
 
-            ToScreenOf(c, msg, "renvedor:state", m => ModEntry.Instance?.OnState(m));
+            ToScreenOf(c, msg, "koa:state", m => ModEntry.Instance?.OnState(m));
         }
 
         public static void Hud(Companion c, HudMsg m)
         {
-            ToScreenOf(c, m, "renvedor:hud", x => ModEntry.Instance?.OnHud(x));
+            ToScreenOf(c, m, "koa:hud", x => ModEntry.Instance?.OnHud(x));
         }
 
         // -------------------------------------------------------------------
