@@ -33,7 +33,10 @@ namespace Host
                 if (ModHelper.Commands.TryGetValue(w[0], out var command)) { command.run(w[0], w.Skip(1).ToArray()); return; }
                 switch (w[0])
                 {
-                    case "help": Console.WriteLine(Help); break;
+                    case "help":
+                        Console.WriteLine(Help);
+                        foreach (var c in ModHelper.Commands) Console.WriteLine($"[SMAPI] command {c.Key}: {c.Value.doc}");
+                        break;
                     case "quit": quit = true; break;
                     case "wait": waitTicks = (int)(double.Parse(w[1]) * TicksPerSecond); break;
                     case "chat": Game1.Multiplayer.sendChatMessage(LocalizedContentManager.CurrentLanguageCode, rest, Multiplayer.AllPlayers); break;

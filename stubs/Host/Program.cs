@@ -80,6 +80,8 @@ namespace Host
             Mod.Helper = new ModHelper(modDir, manifest.UniqueID);
             log.Log($"Loaded {manifest.Name} {manifest.VersionText} by {manifest.UniqueID} from {modDir}", LogLevel.Info);
             Mod.Entry(Mod.Helper);
+            log.Log($"Harmony patched {HarmonyLib.Harmony.GetAllPatchedMethods().Count()} methods: "
+                + string.Join(", ", HarmonyLib.Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name)), LogLevel.Debug);
             ModEvents.Instance.GameLoop.OnGameLaunched.Raise(new GameLaunchedEventArgs());
 
             WorldFile.Load(worldFile);
