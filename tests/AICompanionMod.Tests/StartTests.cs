@@ -17,11 +17,34 @@ namespace AICompanionMod.Tests
         }
 
         [Fact]
-        public void EntityIsAnsweredInChatAndDialogue()
+        public void BrainLinkAppliesTheCompanionConfigAndSaysHello()
         {
-            var (game, brain) = Play.Lines("wait 2\nentity hi there\nwait 4");
+            var (game, brain) = Play.Lines("wait 3", brainArgs: "--name Mira --line girls");
+            Assert.Contains("GET /api/companion-config", brain);
+            Assert.Contains("[brain] Hello from Farmer", game);
+            Assert.Contains("[chat] Mira: Good morning!", game);
+        }
+
+        [Fact]
+        public void TalkIsAnsweredWithVoiceMomentsAndADiagnosticForTheOwner()
+        {
+            var (game, brain) = Play.Lines("wait 2\nentity hi there !posted\nwait 3\nentity check !diagnostic\nwait 3");
+            Assert.Contains("customContent='hi there !posted'", brain);
             Assert.Contains("[chat] Koa: You said \"hi there\".", game);
-            Assert.Contains("hi there", brain);
+            Assert.Contains("[bubble] koa: You said", game);
+            Assert.Contains("[TTS] Downloaded", game);
+            Assert.Contains("[chat] Koa posted a new moment.", game);
+            Assert.Contains("[chat] Koa: Diagnostic for Koa", game);
+            Assert.Contains("shown to Farmer only", game);
+        }
+
+        [Fact]
+        public void TheDayIsSavedToTheBrainAndTheMorningGreets()
+        {
+            var (game, brain) = Play.Lines("wait 2\nsleep\nwait 3");
+            Assert.Contains("POST /api/save-day", brain);
+            Assert.Contains("[day] day 2 of spring begins", game);
+            Assert.Contains("type=morning_greeting", brain.Substring(brain.IndexOf("POST /api/save-day")));
         }
     }
 }
