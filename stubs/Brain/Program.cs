@@ -11,7 +11,7 @@ namespace KoaBrain
 {
     internal static class Program
     {
-        private static readonly Dictionary<string, string> Opt = new() { ["port"] = "3000", ["name"] = "Koa", ["char"] = "koa", ["look"] = "", ["line"] = "auto" };
+        private static readonly Dictionary<string, string> Opt = new() { ["port"] = "3000", ["name"] = "Koa", ["char"] = "koa", ["look"] = "", ["line"] = "auto", ["delay"] = "0", ["stt"] = "", ["interim"] = "" };
         private static readonly Dictionary<string, byte[]> Audio = new();
         private static readonly Queue<string> Heard = new();
         private static string interim = "";
@@ -24,8 +24,10 @@ namespace KoaBrain
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i].StartsWith("--") && Opt.ContainsKey(args[i][2..]) && i + 1 < args.Length) Opt[args[i][2..]] = args[++i];
-                else { Console.Error.WriteLine("usage: Brain [--port 3000] [--name Koa] [--char koa] [--look <10 hex>] [--line auto]"); Environment.Exit(2); }
+                else { Console.Error.WriteLine("usage: Brain [--port 3000] [--name Koa] [--char koa] [--look <10 hex>] [--line auto] [--delay <ms before each /api/chat reply>] [--stt <heard text>] [--interim <text>]"); Environment.Exit(2); }
             }
+            if (Opt["stt"] != "") Heard.Enqueue(Opt["stt"]);   // as if posted to /api/stt at start
+            interim = Opt["interim"];
             var http = new HttpListener();
             http.Prefixes.Add($"http://127.0.0.1:{Opt["port"]}/");
             http.Prefixes.Add($"http://localhost:{Opt["port"]}/");
@@ -57,7 +59,10 @@ namespace KoaBrain
                 case "GET /api/companion-config":
                     Json(ctx, new JsonObject { ["displayName"] = Opt["name"], ["charName"] = Opt["char"], ["uiLang"] = "en", ["appearanceId"] = Opt["look"], ["danceLine"] = Opt["line"] });
                     return;
-                case "POST /api/chat": Json(ctx, Chat(j, body)); return;
+                case "POST /api/chat":
+                    JsonObject reply = Chat(j, body);
+                    Task.Delay(int.Parse(Opt["delay"])).ContinueWith(_ => Json(ctx, reply));
+                    return;
                 case "POST /api/save-day":
                 case "POST /api/load-day": Json(ctx, ok); return;
                 case "POST /api/stt-toggle":
@@ -95,7 +100,7 @@ namespace KoaBrain
             double? hours = null;
             bool diagnostic = false;
             var words = new List<string>();
-            foreach (string w in raw.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            foreach (string w in raw.Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string k = w.Length > 1 && w[0] == '!' ? w[1..] : null;
                 if (k == null) words.Add(w);
@@ -123,7 +128,7 @@ namespace KoaBrain
             };
             if (S(table, "calledBy") != null) text += $" {S(table, "calledBy")} called me.";
             JsonNode other = (table?["lines"] as JsonArray)?.LastOrDefault(l => !raw.Contains(S(l, "text") ?? ""));   // the latest line not being answered here
-            if (other != null) text += $" Last at the table, {S(other, "name")}: \"{S(other, "text")}\"";
+            if (other != null) text += $" Last at the table, #{S(other, "n")}: \"{S(other, "text")}\"";
             if (table?["whisper"]?.GetValue<bool>() == true) text = "(whispering) " + text;
             if (diagnostic)
                 text = $"Diagnostic for {name}: type={type}, {body.Length} bytes, fields {string.Join(",", j.AsObject().Select(p => p.Key))}, " +

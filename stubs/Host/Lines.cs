@@ -39,7 +39,10 @@ namespace Host
                         break;
                     case "quit": quit = true; break;
                     case "wait": waitTicks = (int)(double.Parse(w[1]) * TicksPerSecond); break;
-                    case "chat": Game1.Multiplayer.sendChatMessage(LocalizedContentManager.CurrentLanguageCode, rest, Multiplayer.AllPlayers); break;
+                    case "chat":
+                        Game1.chatBox.receiveChatMessage(me.UniqueMultiplayerID, 0, LocalizedContentManager.CurrentLanguageCode, rest);
+                        Game1.Multiplayer.sendChatMessage(LocalizedContentManager.CurrentLanguageCode, rest, Multiplayer.AllPlayers);
+                        break;
                     case "whisper":
                         long from = me.UniqueMultiplayerID;
                         foreach (int id in new[] { 0, Game1.ScreenId }.Distinct())
@@ -149,6 +152,8 @@ namespace Host
             OnEachScreen(() => ModEvents.Instance.GameLoop.OnDayEnding.Raise(new DayEndingEventArgs()));
             Game1.newDay = true;
             OnEachScreen(() => ModEvents.Instance.GameLoop.OnSaving.Raise(new SavingEventArgs()));
+            Game1.Print("[save] writing " + string.Join("; ", Game1.getAllFarmers().Select(f => f.currentLocation).Where(l => l != null).Distinct()
+                .Select(l => $"{l.Name} with {string.Join(", ", l.characters.Select(n => n.Name))}")));
             OnEachScreen(() => ModEvents.Instance.GameLoop.OnSaved.Raise(new SavedEventArgs()));
             WorldFile.NewDay();
             Game1.newDay = false;
@@ -166,7 +171,8 @@ namespace Host
                 NPC npc = Game1.getCharacterFromName((string)Field(c, "NpcName"), false);
                 string state = string.Join(" ", new[] { "isFollowing", "isPaused", "isParked", "isCheatMode", "Spawned" }.Where(n => Field(c, n) is true));
                 Console.WriteLine($"[show] companion {Field(c, "NpcName")} of {Field(c, "OwnerName")} at {npc?.currentLocation?.Name ?? "-"} ({npc?.TilePoint.X},{npc?.TilePoint.Y}) {state}"
-                    + (npc == null ? "" : $" sprite {npc.Sprite.SourceRect} flip {npc.flip} offset {npc.drawOffset}"));
+                    + (npc == null ? "" : $" sprite {npc.Sprite.SourceRect} flip {npc.flip} offset {npc.drawOffset} texture {npc.Sprite.Texture.Width}x{npc.Sprite.Texture.Height}"));
+            ShowRosters();
             }
             foreach (var bag in Game1.player.team.globalInventories.Where(b => b.Key.StartsWith("KOA.CompanionBackpack")))
                 Console.WriteLine($"[show] backpack {bag.Key}: {string.Join(", ", bag.Value.Where(i => i != null).Select(i => $"{i.DisplayName} x{i.Stack}"))}");

@@ -38,11 +38,14 @@ namespace Host
 
         private static readonly Dictionary<long, string> versions = new();
 
+        /// <summary>A screen keeps its number while it is open, as the game's split-screen instances do.</summary>
+        private static int nextScreen = 1;
+
         private void Join(string name, string modVersion)
         {
             Farmer host = Game1.MasterPlayer;
             var f = WorldFile.NewFarmer(name, host.currentLocation, host.TilePoint + new Point(2, 0));
-            var screen = new ScreenState { Id = Game1.Screens.Count, player = f };
+            var screen = new ScreenState { Id = nextScreen++, player = f };
             Game1.Screens.Add(screen);
             versions[f.UniqueMultiplayerID] = modVersion;
             if (modVersion == "none") withoutMod.Add(f.UniqueMultiplayerID);
@@ -59,18 +62,18 @@ namespace Host
 
         private void Leave(string name)
         {
-            int id = ScreenOf(name);
-            Farmer f = Game1.Screens[id].player;
-            f.currentLocation?.farmers.Remove(f);
-            Game1.Screens.RemoveAt(id);
-            for (int i = 0; i < Game1.Screens.Count; i++) Game1.Screens[i].Id = i;
+            ScreenState screen = Game1.Screens.First(s => s.Id == ScreenOf(name));
+            Farmer f = screen.player;
             Game1.Print($"[multiplayer] {name} left");
+            // As SMAPI does: the event comes while the game still has the player, then the game lets them go.
             OnScreen(0, () => ModEvents.Instance.Multiplayer.OnPeerDisconnected.Raise(new PeerDisconnectedEventArgs { Peer = PeerOf(f, versions[f.UniqueMultiplayerID], Mod.ModManifest) }));
+            f.currentLocation?.farmers.Remove(f);
+            Game1.Screens.Remove(screen);
         }
 
         private static int ScreenOf(string name)
-            => Game1.Screens.FindIndex(s => string.Equals(s.player?.Name, name, StringComparison.OrdinalIgnoreCase)) is int i and >= 0 ? i
-                : throw new ArgumentException($"no player named {name}");
+            => Game1.Screens.Find(s => string.Equals(s.player?.Name, name, StringComparison.OrdinalIgnoreCase))?.Id
+                ?? throw new ArgumentException($"no player named {name}");
 
         /// <summary>Runs a piece of the game on each screen that has the mod, in turn, as split-screen does.</summary>
         public static void OnEachScreen(Action action)
@@ -82,7 +85,16 @@ namespace Host
                 Game1.ScreenId = s.Id;
                 action();
             }
-            Game1.ScreenId = back < Game1.Screens.Count ? back : 0;
+            Game1.ScreenId = Game1.Screens.Any(s => s.Id == back) ? back : 0;
+        }
+
+        /// <summary>Each screen's roster, as the mod keeps it for that screen.</summary>
+        private void ShowRosters()
+        {
+            var seats = Mod.GetType().Assembly.GetType("AICompanionMod.Net.Party")?.GetProperty("Seats");
+            if (seats != null)
+                OnEachScreen(() => Console.WriteLine($"[show] roster on {Game1.player.Name}'s screen: "
+                    + string.Join(", ", ((System.Collections.IEnumerable)seats.GetValue(null)).Cast<object>().Select(e => $"{Field(e, "npc")} ({Field(e, "ownerName")})"))));
         }
     }
 }

@@ -30,6 +30,8 @@ namespace Host
                     case "--content": content = args[++i]; break;
                     case "--world": world = args[++i]; break;
                     case "--with": with.Add(args[++i]); break;
+                    case "--seed": Game1.random = new Random(int.Parse(args[++i])); break;          // the save's random seed
+                    case "--uptime": Game1.currentGameTime = new GameTime(TimeSpan.FromSeconds(double.Parse(args[++i])), TimeSpan.Zero); break;   // seconds the game ran before the save loaded
                 }
             }
 

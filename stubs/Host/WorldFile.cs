@@ -34,6 +34,13 @@ namespace Host
             LocalizedContentManager.Builtin["Data/Characters"] = () => new Dictionary<string, CharacterData>(people);
             var tastes = w["giftTastes"].ToObject<Dictionary<string, string>>();
             LocalizedContentManager.Builtin["Data/NPCGiftTastes"] = () => new Dictionary<string, string>(tastes);
+            var furniture = w["furniture"]?.ToObject<Dictionary<string, string>>() ?? new();
+            LocalizedContentManager.Builtin["Data/Furniture"] = () => new Dictionary<string, string>(furniture);
+            foreach (var d in (JObject)w["dialogue"] ?? new JObject())
+            {
+                var lines = d.Value.ToObject<Dictionary<string, string>>();
+                LocalizedContentManager.Builtin["Characters/Dialogue/" + d.Key] = () => new Dictionary<string, string>(lines);
+            }
 
             foreach (JToken l in w["locations"]) Game1.locations.Add(Location(l));
             foreach (JToken k in w["links"])
@@ -50,15 +57,18 @@ namespace Host
             JToken p = w["player"];
             Farmer host = NewFarmer((string)p["name"], Game1.getLocationFromName((string)p["location"]), P(p["tile"]), new FarmerTeam());
             host.Money = (int)p["money"];
+            foreach (var f in (JObject)p["friends"] ?? new JObject()) host.friendshipData[f.Key] = new Friendship((int)f.Value);
+            foreach (JToken m in p["mail"] ?? new JArray()) host.mailReceived.Add((string)m);
             Game1.MasterPlayer = host;
             Game1.Screens.Add(new ScreenState { Id = 0, player = host });
         }
 
-        /// <summary>The tile beside a warp that a traveller arrives on.</summary>
+        /// <summary>The tile beside a warp that a traveller arrives on (below a door inside the map).</summary>
         static Point Inward(GameLocation l, Point warp)
         {
             int w = l.Map.Layers[0].LayerWidth, h = l.Map.Layers[0].LayerHeight;
-            return new Point(Math.Clamp(warp.X, 1, w - 2), Math.Clamp(warp.Y, 1, h - 2));
+            var p = new Point(Math.Clamp(warp.X, 1, w - 2), Math.Clamp(warp.Y, 1, h - 2));
+            return p == warp ? new Point(p.X, p.Y + 1) : p;
         }
 
         public static Point Arrival(GameLocation l)
@@ -154,7 +164,7 @@ namespace Host
             });
         }
 
-        /// <summary>The night: the shipping bin is sold, the world grows, everyone wakes at home at six.</summary>
+        /// <summary>The night: the shipping bin is sold, the world grows, everyone wakes at home at six (the host in his bed).</summary>
         public static void NewDay()
         {
             Farm farm = Game1.getFarm();
@@ -176,7 +186,7 @@ namespace Host
                     f.currentLocation?.farmers.Remove(f);
                     home.farmers.Add(f);
                     f.currentLocation = home;
-                    f.Position = home.getEntryLocation().ToVector2() * 64f;
+                    f.Position = (home.furniture.OfType<BedFurniture>().FirstOrDefault()?.TileLocation + new Vector2(1, 1) ?? home.getEntryLocation().ToVector2()) * 64f;   // wakes in his bed
                 }
             }
             Game1.Print($"[day] day {Game1.dayOfMonth} of {Game1.currentSeason} begins" + (earned > 0 ? $"; the shipping bin earned {earned}g" : ""));

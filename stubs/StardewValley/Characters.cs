@@ -152,6 +152,14 @@ namespace StardewValley
             Object o = who.ActiveObject;
             if (o == null || !o.canBeGivenAsGift()) return false;
             if (!who.friendshipData.TryGetValue(Name, out Friendship f)) who.friendshipData[Name] = f = new Friendship();
+            if (o.ItemId == "458" && Game1.characterData.TryGetValue(Name, out var data) && data.CanBeRomanced)
+            {   // a bouquet asks a datable villager out: from eight hearts on she says yes
+                if (probe) return true;
+                bool yes = f.Points >= 2000 && f.Status == FriendshipStatus.Friendly;
+                if (yes) { f.Status = FriendshipStatus.Dating; who.reduceActiveItemByOne(); }
+                Game1.Print(yes ? $"[romance] {displayName} accepts the bouquet: you are dating now" : $"[message] {displayName} doesn't take the bouquet.");
+                return yes;
+            }
             if (f.GiftsToday > 0 || f.GiftsThisWeek >= 2)
             {
                 if (!probe) Game1.Print($"[message] You've already given {displayName} " + (f.GiftsToday > 0 ? "a gift today." : "two gifts this week."));

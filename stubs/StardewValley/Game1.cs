@@ -36,7 +36,7 @@ namespace StardewValley
 
         public static readonly List<ScreenState> Screens = new();
         public static int ScreenId;
-        public static ScreenState Screen => Screens.Count > ScreenId ? Screens[ScreenId] : null;
+        public static ScreenState Screen => Screens.Find(s => s.Id == ScreenId);
 
         public static Farmer player { get => Screen?.player; set => Screen.player = value; }
         public static Farmer MasterPlayer;
@@ -159,6 +159,7 @@ namespace StardewValley
                 if (toPlayers != null && !toPlayers.Contains(s.player.UniqueMultiplayerID)) continue;
                 if (Blocked != null && Blocked(from, s.player.UniqueMultiplayerID)) continue;
                 ScreenId = s.Id;
+                Print($"[message] {type} from {GetPlayer(from)?.Name ?? from.ToString()}");
                 ModEvents.Instance.Multiplayer.OnModMessageReceived.Raise(new ModMessageReceivedEventArgs { FromPlayerID = from, FromModID = modId, Type = type, Json = json });
             }
             ScreenId = back;
@@ -260,12 +261,12 @@ namespace StardewValley
     {
         public const byte AllPlayers = 0;
 
-        /// <summary>A chat line goes to every screen's chat box.</summary>
+        /// <summary>A chat line goes to every other screen's chat box (the sender's own box takes it locally).</summary>
         public void sendChatMessage(LocalizedContentManager.LanguageCode language, string message, long recipientID)
         {
             long from = Game1.player.UniqueMultiplayerID;
             int back = Game1.ScreenId;
-            foreach (ScreenState s in Game1.Screens.ToArray())
+            foreach (ScreenState s in Game1.Screens.Where(s => s.Id != back).ToArray())
             {
                 Game1.ScreenId = s.Id;
                 s.chatBox.receiveChatMessage(from, 0, language, message);

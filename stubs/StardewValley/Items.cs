@@ -128,6 +128,8 @@ namespace StardewValley
                 "(T)" when id.EndsWith("Hoe") => new Hoe(id),
                 "(T)" when id.EndsWith("WateringCan") => new WateringCan(id),
                 "(W)" => new MeleeWeapon(id),
+                "(F)" when Game1.content.Load<Dictionary<string, string>>("Data/Furniture").TryGetValue(id, out string name)
+                    => new Furniture(id, Vector2.Zero) { Name = name, Category = -24 },
                 _ => null
             };
             return item ?? (allowNullResult ? null : new Object { ItemId = id, Name = "Error Item", Stack = amount });

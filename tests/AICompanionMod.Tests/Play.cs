@@ -33,12 +33,13 @@ namespace AICompanionMod.Tests
             return p;
         }
 
-        /// <summary>Runs the lines (one a line) and returns what the host printed, then what the brain logged.</summary>
-        public static (string game, string brain) Lines(string lines, string hostArgs = "", string brainArgs = "")
+        /// <summary>Runs the lines (one a line) and returns what the host printed, then what the brain logged.
+        /// The mod is copied into a folder of its own in a temp dir; prepare may lay files there (beside or in the mod) before the host starts.</summary>
+        public static (string game, string brain) Lines(string lines, string hostArgs = "", string brainArgs = "", Action<string> prepare = null)
         {
             int port;
             using (var l = new TcpListener(IPAddress.Loopback, 0)) { l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
-            string mod = Path.Combine(Path.GetTempPath(), "koa-mod-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "koa-mod-" + Guid.NewGuid().ToString("N")), mod = Path.Combine(dir, "RenvedorMod");
             string built = Path.GetDirectoryName(Build("src", "AICompanionMod.dll"));
             foreach (string f in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
             {
@@ -47,6 +48,7 @@ namespace AICompanionMod.Tests
                 File.Copy(f, to);
             }
             File.WriteAllText(Path.Combine(mod, "config.json"), $"{{\"ApiUrl\": \"http://localhost:{port}/api/chat\"}}");
+            prepare?.Invoke(mod);
 
             using Process brain = Start(Build("stubs/Brain", "Brain.dll"), $"--port {port} {brainArgs}");
             var brainOut = new System.Text.StringBuilder();
@@ -72,7 +74,7 @@ namespace AICompanionMod.Tests
             host.WaitForExit();
             brain.Kill(true);
             brain.WaitForExit();
-            Directory.Delete(mod, true);
+            Directory.Delete(dir, true);
             return (hostOut.ToString(), brainOut.ToString());
         }
     }

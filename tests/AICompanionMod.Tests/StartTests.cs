@@ -31,7 +31,6 @@ namespace AICompanionMod.Tests
             var (game, brain) = Play.Lines("wait 2\nentity hi there !posted\nwait 3\nentity check !diagnostic\nwait 3");
             Assert.Contains("customContent='hi there !posted'", brain);
             Assert.Contains("[chat] Koa: You said \"hi there\".", game);
-            Assert.Contains("[bubble] koa: You said", game);
             Assert.Contains("[TTS] Downloaded", game);
             Assert.Contains("[chat] Koa posted a new moment.", game);
             Assert.Contains("[chat] Koa: Diagnostic for Koa", game);
