@@ -9,13 +9,11 @@ namespace AICompanionMod.Tests
     /// <summary>Her body, her panel and backpack, her mailbox (jobs 13, 14 and 6's mailbox part).</summary>
     public class BodyTests
     {
-        static string Finds(int n) => string.Concat(Enumerable.Repeat("find 390 999\n", n));
-
         [Fact]
         public void SheFollowsPicksUpWarpsAndSharesTheBed()
         {
-            var (game, _) = Play.Lines("wait 1\nmove 1 3\nwait 2\nshow\n" + Finds(36)
-                + "chat !give_gift:diamond\nwait 3\nshow\nwarp Farm\nwait 0.5\nbed\nwait 2\nsleep\nwait 0.5");
+            var (game, _) = Play.Lines("wait 1\nmove 1 3\nwait 1.5\nshow\n" + string.Concat(Enumerable.Repeat("find 390 999\n", 36))
+                + "chat !give_gift:diamond\nwait 3\nshow\nwarp Farm\nwait 0.5\nbed\nwait 1\nsleep\nwait 0.5");
             Assert.Matches(@"\[show\] companion koa of Farmer at FarmHouse \(3,5\) isFollowing", game);
             Assert.Contains("[debris] Diamond x1 at FarmHouse (1,3)", game);
             Assert.Contains("[hud] Koa picked up Diamond", game);
@@ -55,7 +53,7 @@ namespace AICompanionMod.Tests
             world.SelectToken("$.locations[?(@.name=='Farm')].chests[0]")["items"] = JArray.FromObject(Enumerable.Repeat(new object[] { "(O)388", 999 }, 70));
             string file = Path.GetTempFileName();
             File.WriteAllText(file, world.ToString());
-            var (game, _) = Play.Lines("wait 1\nwarp Farm 11 13\nchat !harvest_crops\nwait 5\nshow", $"--world \"{file}\"");
+            var (game, _) = Play.Lines("wait 1\nwarp Farm 11 13\nchat !harvest_crops\nwait 3\nshow", $"--world \"{file}\"");
             File.Delete(file);
             Assert.Single(Regex.Matches(game, @"\[chat\] Koa's backpack is full! \(Red\)"));
             Assert.Contains("[debris] Parsnip x1 at Farm (11,13)", game);

@@ -74,11 +74,11 @@ namespace AICompanionMod.Tests
             Assert.Equal(2, Regex.Matches(game, @"\[chat\] Koa: Good morning!").Count);   // the first morning and the one after sleep
         }
 
-        // Job 8: one action a reply; each waits until she has said her line.
+        // Job 8: one action a reply; the next line waits until she has said hers (and her morning greeting, 2 s in).
         [Fact]
         public void ActionsInHerRepliesAreCarriedOut()
         {
-            var (game, _) = Play.Lines("wait 1\nchat !stay\nwait 2.8\nchat !follow\nwait 2.8\nhp 50\nchat !heal\nwait 2.8\nchat !happy\nwait 2.8\nchat !kiss\nwait 2.8\nshow");
+            var (game, _) = Play.Lines("wait 0.2\nchat !stay\nwait 4.7\nchat !follow\nwait 2.8\nhp 50\nchat !heal\nwait 2.8\nchat !happy\nwait 2.8\nchat !kiss\nwait 0.5\nshow");
             int stay = game.IndexOf("[chat] Koa stays here."), follow = game.IndexOf("[chat] Koa is following you.");
             Assert.True(stay > 0 && follow > stay, game);
             Assert.True(game.IndexOf("[sound] healSound") > game.IndexOf("[chat] Farmer: !heal"), game);

@@ -28,7 +28,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void TalkIsAnsweredWithVoiceMomentsAndADiagnosticForTheOwner()
         {
-            var (game, brain) = Play.Lines("wait 2\nentity hi there !posted\nwait 3\nentity check !diagnostic\nwait 3");
+            var (game, brain) = Play.Lines("wait 3\nentity hi there !posted\nwait 7\nentity check !diagnostic\nwait 4");
             Assert.Contains("customContent='hi there !posted'", brain);
             Assert.Contains("[chat] Koa: You said \"hi there\".", game);
             Assert.Contains("[TTS] Downloaded", game);
