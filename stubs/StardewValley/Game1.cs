@@ -201,6 +201,7 @@ namespace StardewValley
         public static int CalculateMinutesBetweenTimes(int startTime, int endTime)
             => (endTime / 100 * 60 + endTime % 100) - (startTime / 100 * 60 + startTime % 100);
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool trashItem(Item item)
         {
             Game1.Print($"[trash] {item.DisplayName} x{item.Stack}");

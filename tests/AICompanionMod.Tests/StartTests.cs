@@ -46,4 +46,28 @@ namespace AICompanionMod.Tests
             Assert.Contains("type=morning_greeting", brain.Substring(brain.IndexOf("POST /api/save-day")));
         }
     }
+
+    /// <summary>The bridge a guest's screen runs for the host: only the brain's own routes, only for the host.</summary>
+    public class BrainClientRules
+    {
+        static int Status(string path, string method)
+        {
+            var helper = new StardewModdingAPI.ModHelper(System.IO.Path.GetTempPath(), "RENVEDOR.Mod");
+            var manifest = new StardewModdingAPI.Manifest { Name = "RenvedorMod", UniqueID = "RENVEDOR.Mod", VersionText = "1.0.0" };
+            Net.BrainClient.Init(helper, new StardewModdingAPI.Monitor("RenvedorMod"), manifest, () => "http://localhost:9/api/chat", () => "koa", _ => { });
+            var done = new System.Threading.Tasks.TaskCompletionSource<int>();
+            Net.BrainClient.Execute(path, method, "{}", (status, _) => done.TrySetResult(status));
+            return done.Task.Wait(10_000) ? done.Task.Result : 0;
+        }
+
+        [Theory]
+        [InlineData("/api/save-day", "POST", 403)]      // not a bridge route
+        [InlineData("/health", "POST", 403)]            // a GET route asked with POST
+        [InlineData("/api/chat?x=1", "POST", 403)]      // no query strings
+        [InlineData("/api/../health", "GET", 403)]      // no climbing
+        [InlineData("/api/chat", "POST", -1)]           // allowed, and a dead brain is a failure, not an answer
+        [InlineData("/health", null, 403)]              // no method is POST
+        public void OnlyTheBrainsOwnRoutesAreCarried(string path, string method, int status)
+            => Assert.Equal(status, Status(path, method));
+    }
 }
