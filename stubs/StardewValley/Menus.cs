@@ -135,14 +135,14 @@ namespace StardewValley.Menus
             this.answered = answered;
             Game1.Print($"[question] {dialogue}");
             for (int i = 0; i < responses.Length; i++)
-                Game1.Print($"  {i + 1}. {responses[i].responseText}");
+                Game1.Print($"  {i}. {responses[i].responseText}");
         }
 
         private Rectangle ResponseRow(int i) => new(xPositionOnScreen + 32, yPositionOnScreen + 120 + i * 48, width - 64, 48);
 
         public void Answer(int number)
         {
-            Response r = responses[number - 1];
+            Response r = responses[number];
             Game1.Print($"[answer] {r.responseText}");
             exitThisMenu(false);
             answered?.Invoke(Game1.player, r.responseKey);
@@ -152,7 +152,7 @@ namespace StardewValley.Menus
         {
             base.receiveLeftClick(x, y, playSound);
             for (int i = 0; i < responses.Count; i++)
-                if (ResponseRow(i).Contains(x, y)) { Answer(i + 1); return; }
+                if (ResponseRow(i).Contains(x, y)) { Answer(i); return; }
             if (responses.Count > 0) return;
             if (++page < pages.Count) Game1.Print($"[dialogue] {speakerName}: {pages[page]}");
             else exitThisMenu(false);
@@ -163,7 +163,7 @@ namespace StardewValley.Menus
             base.draw(b);
             DrawText(speakerName == null ? pages[page] : $"{speakerName}: {pages[page]}", new Vector2(xPositionOnScreen + 32, yPositionOnScreen + 32));
             for (int i = 0; i < responses.Count; i++)
-                DrawText($"{i + 1}. {responses[i].responseText}", ResponseRow(i).Location.ToVector2());
+                DrawText($"{i}. {responses[i].responseText}", ResponseRow(i).Location.ToVector2());
         }
     }
 

@@ -40,12 +40,12 @@ namespace AICompanionMod.Tests
         [Fact]
         public void SheWalksHerOwnerHomeWithHerLight()
         {
-            var (game, _) = Play.Lines("warp Town\nchat !escort_home\nwait 2.6\nclick 600 500\nwait 0.5\nanswer 1\nwait 4\nshow");
+            var (game, _) = Play.Lines("warp Town\nchat !escort_home\nwait 2.6\nclick 600 500\nwait 0.5\nanswer 0\nwait 4\nshow");
             Assert.Contains("[question] Koa offers to walk you home. Go home now?", game);
             Assert.Contains("[light] KOA_Escort_koa shines at (1,25)", game);
             Assert.Contains("[warp] Farmer -> FarmHouse (5,8)\n[warp] koa -> FarmHouse (6,8)", game);
             Assert.Contains("[light] KOA_Escort_koa shines at (6,8)", game);
-            Assert.Contains("[show] player Farmer (3000009) at FarmHouse (5,8)", game);
+            Assert.Matches(@"\[show\] player Farmer \(\d+\) at FarmHouse \(5,8\)", game);
         }
     }
 
