@@ -63,7 +63,7 @@ namespace AICompanionMod.Tests
             File.WriteAllBytes(Path.Combine(content, "Characters", "koa.png"), Png(64, 384));
             string segments = string.Join(",", new[] { "down", "right", "up", "left" }.Select(d =>
                 $"{{\"action\":\"water\",\"direction\":\"{d}\",\"y\":320,\"frameWidth\":32,\"frameHeight\":32,\"frameCount\":2,\"framesPerRow\":2}}"));
-            var (game, _) = Play.Lines("wait 2\nwarp Farm\nentity !water_crops\nwait 3\nshow", $"--content \"{content}\"", prepare: mod =>
+            var (game, _) = Play.Lines("wait 5\nwarp Farm\nentity !water_crops\nwait 3\nshow", $"--content \"{content}\"", prepare: mod =>
             {
                 string assets = Directory.CreateDirectory(Path.Combine(mod, "..", "[CP] Koa", "assets")).FullName;
                 File.WriteAllText(Path.Combine(assets, "sprite_ext.json"), $"{{\"segments\":[{segments}]}}");

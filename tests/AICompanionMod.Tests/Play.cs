@@ -68,6 +68,8 @@ namespace AICompanionMod.Tests
             host.ErrorDataReceived += (_, e) => { lock (hostOut) hostOut.AppendLine(e.Data); };
             host.BeginOutputReadLine();
             host.BeginErrorReadLine();
+            // the player starts once the game is up and her brain is linked
+            for (int i = 0; i < 300 && !host.HasExited && !hostOut.ToString().Contains("[brain] Hello from "); i++) Thread.Sleep(100);
             host.StandardInput.WriteLine(lines.Replace("\r", "") + "\nquit");
             host.StandardInput.Flush();
             if (!host.WaitForExit(180_000)) host.Kill(true);
