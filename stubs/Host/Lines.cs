@@ -172,8 +172,8 @@ namespace Host
                 string state = string.Join(" ", new[] { "isFollowing", "isPaused", "isParked", "isCheatMode", "Spawned" }.Where(n => Field(c, n) is true));
                 Console.WriteLine($"[show] companion {Field(c, "NpcName")} of {Field(c, "OwnerName")} at {npc?.currentLocation?.Name ?? "-"} ({npc?.TilePoint.X},{npc?.TilePoint.Y}) {state}"
                     + (npc == null ? "" : $" sprite {npc.Sprite.SourceRect} flip {npc.flip} offset {npc.drawOffset} texture {npc.Sprite.Texture.Width}x{npc.Sprite.Texture.Height}"));
-            ShowRosters();
             }
+            ShowRosters();
             foreach (var bag in Game1.player.team.globalInventories.Where(b => b.Key.StartsWith("KOA.CompanionBackpack")))
                 Console.WriteLine($"[show] backpack {bag.Key}: {string.Join(", ", bag.Value.Where(i => i != null).Select(i => $"{i.DisplayName} x{i.Stack}"))}");
             IClickableMenu menu = Game1.activeClickableMenu;
