@@ -59,5 +59,18 @@ namespace AICompanionMod.Tests
             Assert.Contains("[debris] Parsnip x1 at Farm (11,13)", game);
             Assert.DoesNotMatch(@"\[show\] backpack .*Parsnip", game);
         }
+
+        [Fact]
+        public void WhenHerNpcIsGoneSheIsRescuedBesideHerOwner()
+        {
+            JObject world = JObject.Parse(File.ReadAllText(Path.Combine(Play.Root, "stubs/Host/world.json")));
+            world.SelectToken("$.locations[?(@.name=='FarmHouse')]")["npcs"] = new JArray();
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, world.ToString());
+            var (game, _) = Play.Lines("wait 3\nshow", $"--world \"{file}\"");
+            File.Delete(file);
+            Assert.Contains("[救援成功] koa", game);
+            Assert.Contains("[show] companion koa of Farmer at FarmHouse (4,8)", game);
+        }
     }
 }
