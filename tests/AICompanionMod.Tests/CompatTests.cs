@@ -74,7 +74,7 @@ namespace AICompanionMod.Tests
         }
 
         /// <summary>A blank RGBA PNG of that size.</summary>
-        static byte[] Png(int width, int height)
+        internal static byte[] Png(int width, int height)
         {
             var png = new MemoryStream();
             png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });

@@ -38,6 +38,18 @@ namespace AICompanionMod.Tests
             Assert.Matches(@"\[show\] roster on Max's screen: koa \(Farmer\)\r?\n\[show\] backpack", game);
         }
 
+        [Fact]
+        public void AGuestsCompanionIsDrawnFromHerLookPack()
+        {
+            var (game, _) = Play.Lines("wait 2\njoin Sam\nwait 2\nshow", brainArgs: "--look abcdef0123", prepare: mod =>
+            {
+                string look = Directory.CreateDirectory(Path.Combine(mod, "..", "[CP] Koa", "assets", "friends", "abcdef0123")).FullName;
+                File.WriteAllBytes(Path.Combine(look, "character.png"), CompatTests.Png(64, 192));
+            });
+            Assert.Contains("[show] companion koa of Farmer at FarmHouse (6,8)", game);
+            Assert.Matches(@"\[show\] companion koa_abcdef0123 of Sam .* texture 64x192", game);
+        }
+
         // ------------------------------------------------------------ the rules it rests on, in-process
 
         const long Host = 1000, Guest = 2000;
