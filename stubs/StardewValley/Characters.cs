@@ -24,7 +24,8 @@ namespace StardewValley
         internal static readonly int[] Rows = { 2, 1, 0, 3 };
         public string Name;
         string shownName;
-        public virtual string displayName { get => shownName ?? Name; set => shownName = value; }
+        public virtual string displayName { get => shownName ?? DataName ?? Name; set => shownName = value; }
+        protected virtual string DataName => null;
         public Vector2 Position, drawOffset;
         Vector2 lastPosition;
         bool moved, glowing;
@@ -105,6 +106,7 @@ namespace StardewValley
         public bool Breather = true;
         public virtual bool IsVillager => true;
         public Gender Gender => Game1.characterData != null && Game1.characterData.TryGetValue(Name, out var d) ? d.Gender : Gender.Undefined;
+        protected override string DataName => Game1.characterData.TryGetValue(Name ?? "", out var d) ? d.DisplayName : null;
 
         public NPC() { }
 

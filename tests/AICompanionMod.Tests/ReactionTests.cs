@@ -82,8 +82,8 @@ namespace AICompanionMod.Tests
             int stay = game.IndexOf("[chat] Koa stays here."), follow = game.IndexOf("[chat] Koa is following you.");
             Assert.True(stay > 0 && follow > stay, game);
             Assert.True(game.IndexOf("[sound] healSound") > game.IndexOf("[chat] Farmer: !heal"), game);
-            Assert.True(game.IndexOf("[emote] koa: 32") > game.IndexOf("[chat] Farmer: !happy"), game);
-            Assert.True(game.LastIndexOf("[emote] koa: 20") > game.IndexOf("[chat] Farmer: !kiss"), game);   // no kiss mod: her heart
+            Assert.True(game.IndexOf("[emote] Koa: 32") > game.IndexOf("[chat] Farmer: !happy"), game);
+            Assert.True(game.LastIndexOf("[emote] Koa: 20") > game.IndexOf("[chat] Farmer: !kiss"), game);   // no kiss mod: her heart
             Assert.Matches(@"\[show\] player Farmer .* hp 100/100", game);
             Assert.Matches(@"\[show\] companion koa .* isFollowing", game);
         }

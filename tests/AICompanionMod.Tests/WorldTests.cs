@@ -14,7 +14,7 @@ namespace AICompanionMod.Tests
         public void GiftsToHerOwnCompanionAreUnlimitedAndAnswered()
         {
             var (game, brain) = Play.Lines("wait 1\ngift koa 24\nwait 3\ngift koa 24\nwait 3");
-            Assert.Equal(2, Regex.Matches(game, @"\[gift\] Farmer gives Parsnip to koa").Count);
+            Assert.Equal(2, Regex.Matches(game, @"\[gift\] Farmer gives Parsnip to Koa").Count);
             Assert.DoesNotContain("You've already given", game);
             Assert.Equal(2, Regex.Matches(brain, "type=gift characterName=koa .*gift=Parsnip").Count);
             Assert.Contains("[chat] Koa: Thank you for the Parsnip!", game);
