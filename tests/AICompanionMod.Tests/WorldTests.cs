@@ -38,6 +38,15 @@ namespace AICompanionMod.Tests
         }
 
         [Fact]
+        public void ASecondPlayersGiftAndEmoteReachHisOwnCompanionOnTheHost()
+        {
+            const string SamsKoa = "koa_00000000003d090c";
+            var (_, brain) = Play.Lines("wait 3\njoin Sam\nwait 2\nas Sam emote 12\nwait 3\nas Sam gift " + SamsKoa + " 24\nwait 3");
+            Assert.Contains($"type=player_emote characterName={SamsKoa} customContent='Angry/Grumpy'", brain);
+            Assert.Matches($"type=gift characterName={SamsKoa} .*gift=Parsnip", brain);
+        }
+
+        [Fact]
         public void APanelButtonActsOnHer()
         {
             var (game, _) = Play.Lines("wait 1\nkey F7\nclick 720 260\nwait 1\nshow");
