@@ -76,7 +76,7 @@ namespace KoaBrain
                     return;
                 case "GET /api/stt-text":
                     string said = Heard.Count > 0 ? Heard.Dequeue() : "";
-                    Json(ctx, new JsonObject { ["hasText"] = said != "", ["text"] = said, ["source"] = said != "" ? "voice" : null });
+                    Json(ctx, new JsonObject { ["hasText"] = said != "", ["text"] = said });
                     return;
                 case "POST /api/stt-interim": interim = S(j, "text") ?? ""; Json(ctx, ok); return;
                 case "GET /api/stt-interim": Json(ctx, new JsonObject { ["text"] = interim }); return;
@@ -91,10 +91,10 @@ namespace KoaBrain
         private static JsonObject Chat(JsonNode j, string body)
         {
             string type = S(j, "type") ?? "chat";
-            string name = S(j, "characterName") ?? Opt["name"];
+            string name = Opt["name"];
             JsonNode table = j?["table"];
             JsonNode last = (table?["lines"] as JsonArray)?.LastOrDefault();
-            string raw = First(S(j, "customContent"), S(j, "userInput")) ?? (type == "chat" ? S(last, "text") : null) ?? "";
+            string raw = First(S(j, "customContent"), type == "chat" ? S(last, "text") : null) ?? "";
 
             string action = null, notice = null, said;
             double? hours = null;
@@ -116,7 +116,7 @@ namespace KoaBrain
                                  S(j, "gatherReturnContext"), S(j, "romanceTrigger"), S(j, "seasonErrandDone"));
             string text = type switch
             {
-                "chat" or "player_requested_interaction" => said != "" ? $"You said \"{said}\"." : "You called me?",
+                "chat" => said != "" ? $"You said \"{said}\"." : "You called me?",
                 "gift" => $"Thank you for the {item ?? "gift"}!",
                 "work_done" => $"I'm done with the {about ?? "work"} work.",
                 "outing_return" => $"I'm back from my outing. {about}".Trim(),
@@ -168,8 +168,7 @@ namespace KoaBrain
         {
             if (j == null) return "";
             if (path != "/api/chat") return " " + (body.Length > 120 ? body[..120] + "..." : body);
-            return $" type={S(j, "type")} characterName={S(j, "characterName") ?? S(j, "npcName")} customContent='{S(j, "customContent")}'" +
-                   (S(j, "userInput") != null ? $" userInput='{S(j, "userInput")}'" : "") +
+            return $" type={S(j, "type")} characterName={S(j, "npcName")} customContent='{S(j, "customContent")}'" +
                    (First(S(j, "giftItem"), S(j, "giftName")) is string g ? $" gift={g}" : "") +
                    (j["table"] != null ? $" table: {TableInfo(j["table"])}" : "");
         }

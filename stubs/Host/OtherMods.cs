@@ -14,7 +14,7 @@ namespace Host
         private static readonly Dictionary<string, string> Assemblies = new() { ["gmcm"] = "GenericModConfigMenu", ["hnk"] = "HugsAndKisses", ["lok"] = "LotsOfKisses" };
         private static readonly Dictionary<string, Assembly> loaded = new();
 
-        public static void Load(string name, string modDir)
+        public static void Load(string name)
         {
             Assembly assembly = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, Assemblies[name] + ".dll"));
             loaded[name] = assembly;

@@ -70,7 +70,7 @@ namespace Host
             Game1.smallFont = Game1.dialogueFont = Font(window.GraphicsDevice);
             Game1.mouseCursors = Game1.fadeToBlackRect = new Texture2D(window.GraphicsDevice, 1, 1);
             LocalizedContentManager.RootDirectory = contentDir;
-            foreach (string other in with) OtherMods.Load(other, modDir);
+            foreach (string other in with) OtherMods.Load(other);
 
             modDir = Path.GetFullPath(modDir);
             var manifest = JsonConvert.DeserializeObject<Manifest>(File.ReadAllText(Path.Combine(modDir, "manifest.json")));
@@ -130,9 +130,8 @@ namespace Host
 
         public static void SetTime(int time)
         {
-            int old = Game1.timeOfDay;
             Game1.timeOfDay = time;
-            OnEachScreen(() => ModEvents.Instance.GameLoop.OnTimeChanged.Raise(new TimeChangedEventArgs { OldTime = old, NewTime = time }));
+            OnEachScreen(() => ModEvents.Instance.GameLoop.OnTimeChanged.Raise(new TimeChangedEventArgs { NewTime = time }));
         }
 
         public void Dispose() => window?.Dispose();

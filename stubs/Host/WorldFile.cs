@@ -118,7 +118,7 @@ namespace Host
             }
             foreach (JToken a in l["animals"] ?? new JArray())
             {
-                var animal = new FarmAnimal { Name = (string)a["name"], type = (string)a["type"], Position = P(a["tile"]).ToVector2() * 64f, currentLocation = loc };
+                var animal = new FarmAnimal { Name = (string)a["name"], Position = P(a["tile"]).ToVector2() * 64f, currentLocation = loc };
                 loc.animals[nextId++] = animal;
             }
             foreach (JToken n in l["npcs"] ?? new JArray())
@@ -158,7 +158,7 @@ namespace Host
                     var added = now.Where(i => before.FirstOrDefault(b => b.QualifiedItemId == i.QualifiedItemId) is not Item b || b.Stack < i.Stack).ToList();
                     var removed = before.Where(b => now.FirstOrDefault(i => i.QualifiedItemId == b.QualifiedItemId) is not Item i || i.Stack < b.Stack).ToList();
                     if (added.Count + removed.Count > 0)
-                        ModEvents.Instance.Player.OnInventoryChanged.Raise(new InventoryChangedEventArgs { Player = f, Added = added, Removed = removed });
+                        ModEvents.Instance.Player.OnInventoryChanged.Raise(new InventoryChangedEventArgs { Added = added, Removed = removed });
                 }
                 seen[f] = now;
             });

@@ -100,7 +100,6 @@ namespace StardewValley
 
     public class NPC : Character
     {
-        public Texture2D Portrait;
         public Stack<Dialogue> CurrentDialogue = new Stack<Dialogue>();
         public NetBool datable = new NetBool(), isSleeping = new NetBool();
         public bool Breather = true;
@@ -116,7 +115,6 @@ namespace StardewValley
             Position = position;
             Name = name;
             this.datable.Value = datable;
-            Portrait = portrait;
             currentLocation = Game1.getLocationFromName(defaultMap);
             faceDirection(facingDir);
         }
@@ -175,16 +173,17 @@ namespace StardewValley
 
         // Taste from Data/NPCGiftTastes ("love text/ids/like text/ids/dislike text/ids/hate text/ids/neutral text/ids").
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public virtual void receiveGift(Object o, Farmer giver, bool updateGiftLimitInfo = true, float friendshipChangeMultiplier = 1f, bool showResponse = true)
+        public virtual void receiveGift(Object o, Farmer giver)
         {
             string[] t = Game1.content.Load<Dictionary<string, string>>("Data/NPCGiftTastes").TryGetValue(Name, out var s) ? s.Split('/') : new string[0];
             int taste = 4;
             for (int i = 0; i < 4 && taste == 4; i++)
                 if (t.Length > 2 * i + 1 && t[2 * i + 1].Split(' ').Any(id => id == o.ItemId || id == o.Category.ToString())) taste = i;
             if (!giver.friendshipData.TryGetValue(Name, out Friendship f)) giver.friendshipData[Name] = f = new Friendship();
-            f.Points = Math.Max(0, f.Points + (int)(new[] { 80, 45, -20, -40, 20 }[taste] * friendshipChangeMultiplier));
-            if (updateGiftLimitInfo) { f.GiftsToday++; f.GiftsThisWeek++; }
-            if (showResponse) Game1.Print($"[gift] {giver.Name} gives {o.DisplayName} to {displayName}" + (t.Length > 2 * taste ? ": " + t[2 * taste] : ""));
+            f.Points = Math.Max(0, f.Points + new[] { 80, 45, -20, -40, 20 }[taste]);
+            f.GiftsToday++;
+            f.GiftsThisWeek++;
+            Game1.Print($"[gift] {giver.Name} gives {o.DisplayName} to {displayName}" + (t.Length > 2 * taste ? ": " + t[2 * taste] : ""));
         }
     }
 
@@ -372,7 +371,7 @@ namespace StardewValley
     // Filled by the host from its world data; sound is the cue played by makeSound.
     public class FarmAnimal : Character
     {
-        public string type, sound;
+        public string sound;
         public int friendshipTowardFarmer;
         public NetBool wasPet = new NetBool();
 
@@ -398,10 +397,7 @@ namespace StardewValley.Characters
     public class Child : NPC { public override bool IsVillager => false; }
 }
 
-namespace StardewValley.Monsters
-{
-    public class Monster : NPC { public override bool IsVillager => false; }
-}
+namespace StardewValley.Monsters { internal class MonstersNamespace { } }
 
 namespace StardewValley.Pathfinding
 {

@@ -20,13 +20,11 @@ namespace StardewModdingAPI.Events
     public class UpdateTickedEventArgs : EventArgs
     {
         public uint Ticks { get; init; }
-        public bool IsOneSecond => Ticks % 60 == 0;
         public bool IsMultipleOf(uint number) => Ticks % number == 0;
     }
 
     public class TimeChangedEventArgs : EventArgs
     {
-        public int OldTime { get; init; }
         public int NewTime { get; init; }
     }
 
@@ -37,7 +35,6 @@ namespace StardewModdingAPI.Events
 
     public class InventoryChangedEventArgs : EventArgs
     {
-        public Farmer Player { get; init; }
         public IEnumerable<Item> Added { get; init; } = Array.Empty<Item>();
         public IEnumerable<Item> Removed { get; init; } = Array.Empty<Item>();
     }
@@ -66,7 +63,6 @@ namespace StardewModdingAPI.Events
 
     public interface IAssetName
     {
-        string Name { get; }
         bool IsEquivalentTo(string assetName);
     }
 
@@ -119,8 +115,7 @@ namespace StardewModdingAPI.Events
         public readonly Event<SavingEventArgs> OnSaving = new();
         public event EventHandler<SavedEventArgs> Saved { add => OnSaved.Add(value); remove => OnSaved.Remove(value); }
         public readonly Event<SavedEventArgs> OnSaved = new();
-        public event EventHandler<ReturnedToTitleEventArgs> ReturnedToTitle { add => OnReturnedToTitle.Add(value); remove => OnReturnedToTitle.Remove(value); }
-        public readonly Event<ReturnedToTitleEventArgs> OnReturnedToTitle = new();
+        public event EventHandler<ReturnedToTitleEventArgs> ReturnedToTitle;
         public event EventHandler<UpdateTickedEventArgs> UpdateTicked { add => OnUpdateTicked.Add(value); remove => OnUpdateTicked.Remove(value); }
         public readonly Event<UpdateTickedEventArgs> OnUpdateTicked = new();
         public event EventHandler<TimeChangedEventArgs> TimeChanged { add => OnTimeChanged.Add(value); remove => OnTimeChanged.Remove(value); }
@@ -170,8 +165,6 @@ namespace StardewModdingAPI
 
     public interface IAssetData
     {
-        IAssetName NameWithoutLocale { get; }
-        object Data { get; }
         IAssetDataForDictionary<TKey, TValue> AsDictionary<TKey, TValue>();
         IAssetDataForImage AsImage();
     }
@@ -181,8 +174,6 @@ namespace StardewModdingAPI
 
     public class AssetData : IAssetData, IAssetDataForImage
     {
-        public AssetData(string name, object data) { NameWithoutLocale = new AssetName(name); Data = data; }
-        public IAssetName NameWithoutLocale { get; }
         public object Data { get; set; }
         private class Dict<TKey, TValue> : IAssetDataForDictionary<TKey, TValue> { public IDictionary<TKey, TValue> Data { get; init; } }
         public IAssetDataForDictionary<TKey, TValue> AsDictionary<TKey, TValue>() => new Dict<TKey, TValue> { Data = (IDictionary<TKey, TValue>)Data };

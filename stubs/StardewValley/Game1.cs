@@ -66,14 +66,12 @@ namespace StardewValley
         public static SpriteFont smallFont, dialogueFont;
         public static Texture2D mouseCursors, fadeToBlackRect;
         public static Color textColor = new(34, 17, 34);
-        public static xTile.Dimensions.Rectangle viewport = new(0, 0, 1280, 720), uiViewport = new(0, 0, 1280, 720);
+        public static xTile.Dimensions.Rectangle viewport = new() { Width = 1280, Height = 720 }, uiViewport = new() { Width = 1280, Height = 720 };
         public static Multiplayer Multiplayer = new();
 
-        /// <summary>What the player sees, one line at a time (the host prints it).</summary>
-        public static Action<string> Output = Console.WriteLine;
-
+        /// <summary>What the player sees, one line at a time.</summary>
         public static void Print(string line)
-            => Output(Screens.Count > 1 && player != null ? $"<{player.Name}> {line}" : line);
+            => Console.WriteLine(Screens.Count > 1 && player != null ? $"<{player.Name}> {line}" : line);
 
         public static Farmer GetPlayer(long id, bool onlyOnline = false)
             => getAllFarmers().FirstOrDefault(f => f.UniqueMultiplayerID == id);
@@ -188,7 +186,7 @@ namespace StardewValley
                 if (!action(l)) return;
         }
 
-        public static void ForEachVillager(Func<NPC, bool> action, bool includeEventActors = false)
+        public static void ForEachVillager(Func<NPC, bool> action)
         {
             foreach (GameLocation l in Game1.locations.ToArray())
                 foreach (NPC n in l.characters.ToArray())
@@ -209,7 +207,7 @@ namespace StardewValley
         }
 
         /// <summary>Draws text; the stand-in also records it for the host's "show".</summary>
-        public static void drawTextWithShadow(SpriteBatch b, string text, SpriteFont font, Vector2 position, Color color, float scale = 1f, float layerDepth = -1f, int horizontalShadowOffset = -1, int verticalShadowOffset = -1, float shadowIntensity = 1f, int numShadows = 3)
+        public static void drawTextWithShadow(SpriteBatch b, string text, SpriteFont font, Vector2 position, Color color)
             => IClickableMenu.DrawText(text, position);
     }
 
@@ -234,7 +232,7 @@ namespace StardewValley
             var e = new AssetRequestedEventArgs(name);
             ModEvents.Instance.Content.OnAssetRequested.Raise(e);
             object data = e.Loads.Count > 0 ? e.Loads.OrderByDescending(l => l.priority).First().load() : FromFolder(name, typeof(T));
-            var asset = new AssetData(name, data);
+            var asset = new AssetData { Data = data };
             foreach (var edit in e.Edits.OrderBy(x => x.priority)) edit.edit(asset);
             cache[name] = asset.Data;
             return (T)asset.Data;
@@ -297,21 +295,15 @@ namespace Netcode
         public T Value;
         public NetField() { }
         public NetField(T value) { Value = value; }
-        public T Get() => Value;
-        public void Set(T value) => Value = value;
-        public static implicit operator T(NetField<T> f) => f == null ? default : f.Value;
         public override string ToString() => Value?.ToString();
     }
 
-    public class NetString : NetField<string> { public NetString() { } public NetString(string v) : base(v) { } }
-    public class NetInt : NetField<int> { public NetInt() { } public NetInt(int v) : base(v) { } }
-    public class NetBool : NetField<bool> { public NetBool() { } public NetBool(bool v) : base(v) { } }
-    public class NetFloat : NetField<float> { public NetFloat() { } public NetFloat(float v) : base(v) { } }
+    public class NetString : NetField<string> { }
+    public class NetInt : NetField<int> { }
+    public class NetBool : NetField<bool> { }
     public class NetRef<T> : NetField<T> where T : class { public NetRef() { } public NetRef(T v) : base(v) { } }
-    public class NetCollection<T> : List<T> { }
 
     public class NetStringDictionary<TValue, TField> : NetDictionary<string, TValue> { }
-    public class NetObjectList<T> : List<T> { }
 
     public class NetDictionary<TKey, TValue> : Dictionary<TKey, TValue>
     {

@@ -135,8 +135,8 @@ namespace StardewValley
             return item ?? (allowNullResult ? null : new Object { ItemId = id, Name = "Error Item", Stack = amount });
         }
 
-        public static T Create<T>(string itemId, int amount = 1, int quality = 0, bool allowNullResult = false) where T : Item
-            => Create(itemId, amount, quality, allowNullResult) as T;
+        public static T Create<T>(string itemId, int amount = 1) where T : Item
+            => Create(itemId, amount) as T;
     }
 
     public class Chunk
@@ -343,7 +343,6 @@ namespace StardewValley.Inventories
 
 namespace StardewValley.ItemTypeDefinitions { internal class ItemTypeDefinitionsNamespace { } }
 
-namespace StardewValley.GameData { internal class GameDataNamespace { } }
 namespace StardewValley.GameData.Machines { internal class MachinesNamespace { } }
 
 namespace StardewValley.GameData.Objects

@@ -93,10 +93,10 @@ namespace StardewValley
             character.currentLocation = this;
         }
 
-        public void playSound(string audioName, Vector2? position = null, int? pitch = null) => Game1.Print($"[sound] {audioName} ({Name})");
+        public void playSound(string audioName, Vector2? position = null) => Game1.Print($"[sound] {audioName} ({Name})");
 
         /// <summary>Opens a question box; the host's `answer n` runs afterDialogueBehavior with the chosen key.</summary>
-        public void createQuestionDialogue(string question, Response[] answerChoices, afterQuestionBehavior afterDialogueBehavior, NPC speaker = null)
+        public void createQuestionDialogue(string question, Response[] answerChoices, afterQuestionBehavior afterDialogueBehavior)
             => Game1.activeClickableMenu = new DialogueBox(question, answerChoices, (who, key) => afterDialogueBehavior(who, key));
 
         /// <summary>A tile action; "Garbage &lt;can&gt;": each can may be rummaged once a day and sometimes holds trash.</summary>
@@ -114,7 +114,7 @@ namespace StardewValley
             return true;
         }
 
-        public Item getFish(float millisecondsAfterNibble, string bait, int waterDepth, Farmer who, double baitPotency, Vector2 bobberTile, string locationName = null)
+        public Item getFish(float millisecondsAfterNibble, string bait, int waterDepth, Farmer who, double baitPotency, Vector2 bobberTile)
             => ItemRegistry.Create(fish.Count > 0 ? fish[Game1.random.Next(fish.Count)] : "(O)168");
 
         /// <summary>Moves the characters here one tick (their walks, emotes, animations).</summary>
@@ -217,7 +217,7 @@ namespace StardewValley.TerrainFeatures
 {
     public abstract class TerrainFeature
     {
-        public virtual bool isPassable(Character c = null) => true;
+        public virtual bool isPassable() => true;
         public virtual void dayUpdate() { }
     }
 
@@ -246,7 +246,7 @@ namespace StardewValley.TerrainFeatures
         public NetInt growthStage = new();
         public NetBool tapped = new();
         public Tree(string id, int growthStage) { treeType.Value = id; this.growthStage.Value = growthStage; }
-        public override bool isPassable(Character c = null) => growthStage.Value < 1;
+        public override bool isPassable() => growthStage.Value < 1;
     }
 
     /// <summary>A boulder, stump or log covering width x height tiles from Tile; breaks into its drop.</summary>
@@ -258,14 +258,8 @@ namespace StardewValley.TerrainFeatures
         public Vector2 Tile;
         public string drop = "(O)390";
 
-        public ResourceClump(int parentSheetIndex, int width, int height, Vector2 tile)
-        {
-            this.parentSheetIndex.Value = parentSheetIndex;
-            (this.width, this.height, Tile) = (width, height, tile);
-        }
-
         public bool occupiesTile(int x, int y) => x >= Tile.X && x < Tile.X + width && y >= Tile.Y && y < Tile.Y + height;
-        public override bool isPassable(Character c = null) => false;
+        public override bool isPassable() => false;
 
         public bool performToolAction(Tool t, int damage, Vector2 tileLocation)
         {
@@ -294,7 +288,7 @@ namespace xTile
 namespace xTile.Dimensions
 {
     public struct Location { public int X, Y; public Location(int x, int y) { X = x; Y = y; } }
-    public struct Rectangle { public int X, Y, Width, Height; public Rectangle(int x, int y, int width, int height) { X = x; Y = y; Width = width; Height = height; } }
+    public struct Rectangle { public int Width, Height; }
 }
 
 namespace xTile.Layers

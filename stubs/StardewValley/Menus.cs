@@ -34,10 +34,9 @@ namespace StardewValley
     public class HUDMessage
     {
         public string message;
-        public int whatType;
         public Item messageSubject;
         public int number = -1;
-        public HUDMessage(string message, int whatType) { this.message = message; this.whatType = whatType; }
+        public HUDMessage(string message, int whatType) { this.message = message; }
     }
 }
 
@@ -53,7 +52,7 @@ namespace StardewValley.Menus
         public int xPositionOnScreen, yPositionOnScreen, width, height;
 
         protected IClickableMenu() { }
-        protected IClickableMenu(int x, int y, int width, int height, bool showUpperRightCloseButton = false)
+        protected IClickableMenu(int x, int y, int width, int height)
         {
             xPositionOnScreen = x; yPositionOnScreen = y; this.width = width; this.height = height;
             Game1.Print($"[menu] {GetType().Name} opened");
@@ -111,7 +110,6 @@ namespace StardewValley.Menus
 
     public class DialogueBox : IClickableMenu
     {
-        public Dialogue characterDialogue;
         public List<Response> responses = new();
         private readonly List<string> pages;
         private readonly string speakerName;
@@ -120,7 +118,6 @@ namespace StardewValley.Menus
 
         public DialogueBox(Dialogue dialogue) : base((Game1.uiViewport.Width - 1200) / 2, Game1.uiViewport.Height - 320, 1200, 300)
         {
-            characterDialogue = dialogue;
             pages = dialogue.dialogues;
             speakerName = dialogue.speaker?.displayName;
             Game1.Print($"[dialogue] {speakerName}: {pages[0]}");
@@ -172,7 +169,6 @@ namespace StardewValley.Menus
         public delegate void behaviorOnItemSelect(Item item, Farmer who);
         public IList<Item> items;
         public behaviorOnItemSelect behaviorOnItemGrab;
-        public object context;
 
         public ItemGrabMenu(IList<Item> inventory, bool reverseGrab, bool showReceivingMenu, Func<Item, bool> highlightFunction,
             behaviorOnItemSelect behaviorOnItemSelectFunction, string message, behaviorOnItemSelect behaviorOnItemGrab,
@@ -182,7 +178,6 @@ namespace StardewValley.Menus
         {
             items = inventory;
             this.behaviorOnItemGrab = behaviorOnItemGrab;
-            this.context = context;
             Game1.Print("[menu] items: " + Describe(items));
         }
 
@@ -225,27 +220,11 @@ namespace StardewValley.Menus
         }
     }
 
-    public class CraftingPage : IClickableMenu
-    {
-        public CraftingPage(int x, int y, int width, int height) : base(x, y, width, height) { }
-    }
+    public class CraftingPage : IClickableMenu { }
 
-    public class ShippingMenu : IClickableMenu
-    {
-        public ShippingMenu(IList<Item> items) : base(0, 0, Game1.uiViewport.Width, Game1.uiViewport.Height)
-        {
-            Game1.Print("[menu] shipped: " + ItemGrabMenu.Describe(items));
-        }
-    }
+    public class ShippingMenu : IClickableMenu { }
 
-    public class SaveGameMenu : IClickableMenu
-    {
-        public SaveGameMenu() : base(0, 0, Game1.uiViewport.Width, Game1.uiViewport.Height) { }
-    }
+    public class SaveGameMenu : IClickableMenu { }
 }
 
-namespace StardewValley.BellsAndWhistles
-{
-    // the mod only imports this namespace
-    public class SpriteText { }
-}
+namespace StardewValley.BellsAndWhistles { internal class BellsAndWhistlesNamespace { } }
