@@ -118,7 +118,7 @@ namespace Host
             }
             foreach (JToken a in l["animals"] ?? new JArray())
             {
-                var animal = new FarmAnimal { Name = (string)a["name"], Position = P(a["tile"]).ToVector2() * 64f, currentLocation = loc };
+                var animal = new FarmAnimal { Name = (string)a["name"], sound = (string)a["sound"], Position = P(a["tile"]).ToVector2() * 64f, currentLocation = loc };
                 loc.animals[nextId++] = animal;
             }
             foreach (JToken n in l["npcs"] ?? new JArray())

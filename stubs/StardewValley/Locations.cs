@@ -1,6 +1,6 @@
 // Stand-in for Stardew Valley 1.6's locations, terrain features and xTile maps: only what RenvedorMod calls.
 // The host builds the world: new GameLocation/Farm/FarmHouse/AnimalHouse/MineShaft(...), SetWater, Block,
-// setTileProperty, warps, objects, terrainFeatures, resourceClumps, furniture, animals, addCharacter, fish;
+// setTileProperty, warps, objects, terrainFeatures, furniture, animals, addCharacter, fish;
 // then adds it to Game1.locations. Per tick: updateEvenIfFarmerIsntHere; at a new day: DayUpdate.
 using System;
 using System.Collections.Generic;
