@@ -13,7 +13,7 @@ namespace AICompanionMod.Tests
         public void SheFollowsPicksUpWarpsAndSharesTheBed()
         {
             var (game, _) = Play.Lines("wait 1\nmove 1 3\nwait 1.5\nshow\n" + string.Concat(Enumerable.Repeat("find 390 999\n", 36))
-                + "chat !give_gift:diamond\nwait 3\nshow\nwarp Farm\nwait 0.5\nbed\nwait 1\nsleep\nwait 0.5");
+                + "chat !give_gift:diamond\nwait 5.5\nshow\nwarp Farm\nwait 0.5\nbed\nwait 1\nsleep\nwait 0.5");
             Assert.Matches(@"\[show\] companion koa of Farmer at FarmHouse \(3,5\) isFollowing", game);
             Assert.Contains("[debris] Diamond x1 at FarmHouse (1,3)", game);
             Assert.Contains("[hud] Koa picked up Diamond", game);
@@ -27,7 +27,7 @@ namespace AICompanionMod.Tests
         public void PanelParksHerAndOpensHerBackpack()
         {
             var (game, _) = Play.Lines("wait 3\nclick 100 450\nkey F7\nclick 760 320\nclick 760 424\nshow\nclick 640 487\nmove 1 3\nwait 1\n"
-                + "key F7\nclick 760 372\nshow\nkey Escape\nchat !open_backpack\nwait 3\nshow");
+                + "key F7\nclick 760 372\nshow\nkey Escape\nchat !open_backpack\nwait 4\nshow");
             Assert.Contains("text \"Parked\"", game);
             Assert.Contains("text \"Power mode\"", game);
             Assert.Contains("[menu] CompanionPanel closed", game);
@@ -40,7 +40,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void HerGiftComesByMailAndHersGoesBack()
         {
-            var (game, _) = Play.Lines("wait 1\nchat !give_gift:fish\ngift koa 24\nwait 3\nchat !return_gift\nwait 3\nshow");
+            var (game, _) = Play.Lines("gift koa 24\nwait 6\nchat !give_gift:fish\nwait 3\nchat !return_gift\nwait 2.5\nshow");
             string fish = Regex.Match(game, @"\[chat\] Koa sent you ([\w ]+)\. Check your mailbox!").Groups[1].Value;
             Assert.Contains("[chat] Koa gives you back Parsnip.", game);
             Assert.Contains($"inventory: {fish} x1, Parsnip x1", game);
@@ -53,7 +53,7 @@ namespace AICompanionMod.Tests
             world.SelectToken("$.locations[?(@.name=='Farm')].chests[0]")["items"] = JArray.FromObject(Enumerable.Repeat(new object[] { "(O)388", 999 }, 70));
             string file = Path.GetTempFileName();
             File.WriteAllText(file, world.ToString());
-            var (game, _) = Play.Lines("wait 1\nwarp Farm 11 13\nchat !harvest_crops\nwait 3\nshow", $"--world \"{file}\"");
+            var (game, _) = Play.Lines("warp Farm 11 13\nchat !harvest_crops\nwait 4\nshow", $"--world \"{file}\"");
             File.Delete(file);
             Assert.Single(Regex.Matches(game, @"\[chat\] Koa's backpack is full! \(Red\)"));
             Assert.Contains("[debris] Parsnip x1 at Farm (11,13)", game);

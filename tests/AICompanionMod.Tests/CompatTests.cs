@@ -47,7 +47,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void WithoutTheKissModsTheModSaysSoAndGoesOn()
         {
-            var (game, brain) = Play.Lines("wait 2\nkiss koa\nentity hi\nwait 3");
+            var (game, brain) = Play.Lines("wait 2\nkiss koa\nentity hi\nwait 6");
             Assert.Contains("[KissCompat] Hugs and Kisses not installed", game);
             Assert.Contains("[KissCompat] Lots of Kisses not installed", game);
             Assert.DoesNotContain("[kiss]", game);

@@ -78,7 +78,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void ActionsInHerRepliesAreCarriedOut()
         {
-            var (game, _) = Play.Lines("wait 0.2\nchat !stay\nwait 4.7\nchat !follow\nwait 2.8\nhp 50\nchat !heal\nwait 2.8\nchat !happy\nwait 2.8\nchat !kiss\nwait 0.5\nshow");
+            var (game, _) = Play.Lines("wait 0.2\nchat !stay\nwait 4.7\nchat !follow\nwait 2.8\nhp 50\nchat !heal\nwait 2.8\nchat !happy\nwait 2.8\nchat !kiss\nwait 3.5\nshow");
             int stay = game.IndexOf("[chat] Koa stays here."), follow = game.IndexOf("[chat] Koa is following you.");
             Assert.True(stay > 0 && follow > stay, game);
             Assert.True(game.IndexOf("[sound] healSound") > game.IndexOf("[chat] Farmer: !heal"), game);

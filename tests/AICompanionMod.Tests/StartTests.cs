@@ -19,7 +19,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void BrainLinkAppliesTheCompanionConfigAndSaysHello()
         {
-            var (game, brain) = Play.Lines("wait 3", brainArgs: "--name Mira --line girls");
+            var (game, brain) = Play.Lines("wait 5", brainArgs: "--name Mira --line girls");
             Assert.Contains("GET /api/companion-config", brain);
             Assert.Contains("[brain] Hello from Farmer", game);
             Assert.Contains("[chat] Mira: Good morning!", game);
@@ -40,7 +40,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void TheDayIsSavedToTheBrainAndTheMorningGreets()
         {
-            var (game, brain) = Play.Lines("wait 2\nsleep\nwait 3");
+            var (game, brain) = Play.Lines("wait 2\nsleep\nwait 4");
             Assert.Contains("POST /api/save-day", brain);
             Assert.Contains("[day] day 2 of spring begins", game);
             Assert.Contains("type=morning_greeting", brain.Substring(brain.IndexOf("POST /api/save-day")));

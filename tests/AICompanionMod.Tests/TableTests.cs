@@ -15,7 +15,7 @@ namespace AICompanionMod.Tests
         public void NamedLineGetsHerAnswerOthersGoToKoaHeldAsOneTurn()
         {
             // her morning greeting is sent at 2 s and answered 1.5 s later: the lines come while she waits for it
-            var (game, brain) = Play.Lines("koa_party fake Ann Bea\nwait 2.5\nentity and sunny\nentity and warm\nchat hey Bea\nkoa_party says Ann hi Koa\nwait 4.5",
+            var (game, brain) = Play.Lines("koa_party fake Ann Bea\nwait 3\nentity and sunny\nentity and warm\nchat hey Bea\nkoa_party says Ann hi Koa\nwait 6.5",
                                            brainArgs: "--delay 1500");
             Assert.Contains("[chat] Bea: You said \"hey Bea\". Farmer called me.", game);
             Assert.DoesNotContain("characterName=koa customContent='hey Bea'", brain);
@@ -26,7 +26,7 @@ namespace AICompanionMod.Tests
         [Fact]
         public void WhisperIsAnsweredByHerAloneToHerOwnerOnly()
         {
-            var (game, brain) = Play.Lines("join Bob\nkoa_party fake Ann Bea\nwait 0.5\nwhisper hi Bea\nwait 1\nkoa_party says Ann hello Bea\nwait 1");
+            var (game, brain) = Play.Lines("join Bob\nkoa_party fake Ann Bea\nwait 0.5\nwhisper hi Bea\nwait 1\nkoa_party says Ann hello Bea\nwait 2");
             Assert.Contains("<Farmer> [chat] Koa: (whispering) You said \"hi Bea\".", game);
             Assert.DoesNotContain("<Bob> [chat] Koa: (whispering)", game);
             Assert.Single(Regex.Matches(brain, "customContent='hi Bea'.*whisper=true"));

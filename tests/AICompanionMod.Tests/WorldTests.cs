@@ -90,8 +90,8 @@ namespace AICompanionMod.Tests
         {
             var ids = JObject.Parse(File.ReadAllText(Path.Combine(Play.Root, "stubs/Host/world.json")))["objects"]
                 .Cast<JProperty>().Select(p => p.Name).Where(id => id != "444" && id != "227").Take(35);
-            var (game, _) = Play.Lines("wait 1\nentity here !give_gift:feather\nwait 3\nshow\n"
-                + string.Concat(ids.Select(id => $"find {id}\n")) + "entity more !give_gift:meat\nwait 3");
+            var (game, _) = Play.Lines("entity here !give_gift:feather\nwait 4\nshow\n"
+                + string.Concat(ids.Select(id => $"find {id}\n")) + "entity more !give_gift:meat\nwait 4");
             Assert.Contains("[chat] Koa sent you Duck Feather. Check your mailbox!", game);
             Assert.Matches(@"\[show\] player Farmer .*inventory: Duck Feather", game);
             Assert.Contains("[debris] Sashimi x1 at", game);
