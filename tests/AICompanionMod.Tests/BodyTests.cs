@@ -37,6 +37,7 @@ namespace AICompanionMod.Tests
             Assert.Matches(@"\[show\] companion koa of Farmer at FarmHouse \(6,8\) isFollowing isParked isCheatMode", game);
         }
 
+        // The gift first; the lines wait until her thanks and her morning greeting are said, so neither is held into another reply.
         [Fact]
         public void HerGiftComesByMailAndHersGoesBack()
         {
