@@ -610,6 +610,7 @@ namespace AICompanionMod
             }
 
             // 发 HTTP 请求通知浏览器开关
+            int screen = Side.Screen;
             _ = Task.Run(async () =>
             {
                 try
@@ -638,11 +639,14 @@ namespace AICompanionMod
                                     if (interim != null && !string.IsNullOrEmpty(interim.text) && interim.text != lastInterimText)
                                     {
                                         lastInterimText = interim.text;
-                                        // 删除旧的 interim 行(如果有)，添加新的
-                                        if (sttInterimMessageCount > 0)
-                                            RemoveLastChatMessages(1);
-                                        Game1.chatBox.addMessage(interim.text ?? "", Color.Yellow);
-                                        sttInterimMessageCount++;
+                                        // 删除旧的 interim 行(如果有)，添加新的 (在游戏线程上改聊天框)
+                                        GameThread.Run(screen, () =>
+                                        {
+                                            if (sttInterimMessageCount > 0)
+                                                RemoveLastChatMessages(1);
+                                            Game1.chatBox.addMessage(interim.text ?? "", Color.Yellow);
+                                            sttInterimMessageCount++;
+                                        });
                                     }
                                 }
                             }
@@ -652,9 +656,12 @@ namespace AICompanionMod
                     else
                     {
                         // 停止监听: 擦除所有 interim 临时消息(final 由浏览器 POST /api/stt 发送)
-                        int totalInterimCount = sttInterimMessageCount + 1; // +1 for "[MIC] Listening..."
-                        RemoveLastChatMessages(totalInterimCount);
-                        sttInterimMessageCount = 0;
+                        GameThread.Run(screen, () =>
+                        {
+                            int totalInterimCount = sttInterimMessageCount + 1; // +1 for "[MIC] Listening..."
+                            RemoveLastChatMessages(totalInterimCount);
+                            sttInterimMessageCount = 0;
+                        });
                     }
                 }
                 catch (Exception ex)
