@@ -43,7 +43,7 @@ public partial class ModEntry : Mod
 
             if (nearestOreEntry.Value == null)
                 nearestOreEntry = location.objects.Pairs
-                    .Where(p => p.Value.Name.Contains("Stone"))
+                    .Where(p => p.Value.Name == "Stone")
                     .OrderBy(p => Vector2.Distance(p.Key, npc.Tile))
                     .FirstOrDefault();
 

@@ -465,13 +465,13 @@ namespace AICompanionMod
 
                 int quality = 0;
                 string fertilizer = dirt.fertilizer.Value;
-                if (fertilizer != null && !string.IsNullOrEmpty(fertilizer))
+                if (fertilizer == "(O)368" || fertilizer == "(O)369" || fertilizer == "(O)919")
                 {
                     if (fertilizer == "(O)919")
                         quality = 4;
-                    else if (fertilizer == "(O)466")
+                    else if (fertilizer == "(O)369")
                         quality = 2;
-                    else if (fertilizer == "(O)465")
+                    else if (fertilizer == "(O)368")
                         quality = 1;
                 }
                 else if (Game1.random.NextDouble() < c.Who.FarmingLevel / 10.0)

@@ -100,7 +100,7 @@ namespace Host
                 var crop = new Crop((string)c["seed"], t.X, t.Y, loc);
                 crop.currentPhase.Value = Math.Min((int?)c["phase"] ?? 0, crop.phaseDays.Count - 1);
                 crop.fullyGrown.Value = crop.currentPhase.Value >= crop.phaseDays.Count - 1;
-                loc.terrainFeatures[t.ToVector2()] = new HoeDirt((bool?)c["watered"] == true ? HoeDirt.watered : HoeDirt.dry, crop);
+                loc.terrainFeatures[t.ToVector2()] = new HoeDirt((bool?)c["watered"] == true ? HoeDirt.watered : HoeDirt.dry, crop) { fertilizer = { Value = (string)c["fertilizer"] } };
             }
             foreach (JToken t in l["trees"] ?? new JArray()) loc.terrainFeatures[P(t).ToVector2()] = new Tree("1", 5);
             foreach (JToken o in l["objects"] ?? new JArray())

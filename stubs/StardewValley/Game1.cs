@@ -140,7 +140,7 @@ namespace StardewValley
             location ??= currentLocation;
             var d = new Debris(item, pixelOrigin);
             location.debris.Add(d);
-            Print($"[debris] {item.DisplayName} x{item.Stack} at {location.Name} ({(int)pixelOrigin.X / 64},{(int)pixelOrigin.Y / 64})");
+            Print($"[debris] {item.DisplayName} x{item.Stack}{(item.Quality > 0 ? $" quality {item.Quality}" : "")} at {location.Name} ({(int)pixelOrigin.X / 64},{(int)pixelOrigin.Y / 64})");
             return d;
         }
 

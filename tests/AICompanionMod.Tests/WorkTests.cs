@@ -1,4 +1,6 @@
+using System.IO;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace AICompanionMod.Tests
@@ -25,6 +27,26 @@ namespace AICompanionMod.Tests
             Assert.Single(Regex.Matches(game, @"\[sound\] harvest \(Farm\)"));
             Assert.Equal(3, Regex.Matches(game, @"\[debris\] Parsnip x\d at Farm \(1[0-2],12\)").Count);
             Assert.Matches(@"\[show\] backpack KOA.CompanionBackpack: .*Parsnip x5", game);
+        }
+
+        // a stone fence the player built beside the rocks is not a rock; fertilizer, not speed-gro, sets a crop's quality
+        [Fact]
+        public void SheBreaksOnlyRocksAndFertilizerGivesQuality()
+        {
+            JObject world = JObject.Parse(File.ReadAllText(Path.Combine(Play.Root, "stubs/Host/world.json")));
+            world["objects"]["323"] = JObject.FromObject(new { Name = "Stone Fence", Price = 1, Category = -8, Type = "Crafting" });
+            JToken farm = world.SelectToken("$.locations[?(@.name=='Farm')]");
+            ((JArray)farm["objects"]).Add(JObject.FromObject(new { tile = new[] { 24, 8 }, id = "(O)323" }));
+            farm.SelectToken("crops[?(@.tile[0]==10 && @.tile[1]==12)]")["fertilizer"] = "(O)369";
+            farm.SelectToken("crops[?(@.tile[0]==11 && @.tile[1]==12)]")["fertilizer"] = "(O)465";
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, world.ToString());
+            var (game, _) = Play.Lines("warp Farm 23 8\nchat !mine_rocks\nwait 8\nchat !harvest_crops\nwait 7", $"--world \"{file}\"");
+            File.Delete(file);
+            Assert.Equal(3, Regex.Matches(game, @"\[debris\] 6 chunks of kind 14 fly at Farm \(2[5-7],[89]\)").Count);
+            Assert.DoesNotContain("fly at Farm (24,8)", game);
+            Assert.Contains("[debris] Parsnip x1 quality 2 at Farm (10,12)", game);
+            Assert.Contains("[debris] Parsnip x1 at Farm (11,12)", game);
         }
     }
 }
