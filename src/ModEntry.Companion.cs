@@ -43,7 +43,7 @@ namespace AICompanionMod
                 return;
 
             double now = Game1.currentGameTime.TotalGameTime.TotalSeconds;
-            if (now - c.lastLocationChatTime < 120)
+            if (now - c.lastLocationChatTime < LOCATION_CHAT_COOLDOWN)
                 return;
 
             if (newLocation.Name.Contains("UndergroundMine") &&
@@ -124,7 +124,7 @@ namespace AICompanionMod
             if (distance > FOLLOW_CHASE_DISTANCE)
             {
                 targetNPC.controller = null;
-                Vector2 catchUpVel = Utility.getVelocityTowardPoint(targetNPC.Position, targetFarmer.Position, 4f);
+                Vector2 catchUpVel = Utility.getVelocityTowardPoint(targetNPC.Position, targetFarmer.Position, RUN_SPEED);
                 targetNPC.Position += catchUpVel;
                 if (Math.Abs(catchUpVel.X) > Math.Abs(catchUpVel.Y))
                     targetNPC.FacingDirection = catchUpVel.X > 0 ? 1 : 3;
@@ -148,7 +148,7 @@ namespace AICompanionMod
                 targetNPC.controller = null;
                 // Closing speed scaled to the gap, with a floor so she never stops walking.
                 float followPull = (distance - FOLLOW_STOP_DISTANCE) / FOLLOW_STOP_DISTANCE;
-                float followSpeed = Math.Max(1f, 4f * followPull);
+                float followSpeed = Math.Max(1f, RUN_SPEED * followPull);
                 Vector2 velocity = Utility.getVelocityTowardPoint(targetNPC.Position, targetFarmer.Position, followSpeed);
                 targetNPC.Position += velocity;
                 if (Math.Abs(velocity.X) > Math.Abs(velocity.Y))
@@ -538,7 +538,7 @@ namespace AICompanionMod
             c.outingPlaceDisplay = placeDisplay;
             c.outingLocationName = targetLocName;
             c.outingStartTime = Game1.timeOfDay;
-            int stayHours = (int)Math.Clamp(hours ?? 3.0, 1, 6);
+            int stayHours = (int)Math.Clamp(hours ?? OUTING_DEFAULT_HOURS, 1, 6);
             c.outingEndTime = Math.Min(Game1.timeOfDay + stayHours * OUTING_COOLDOWN,
                                        OUTING_CURFEW);
             c.outingEncounterFired = false;
@@ -572,7 +572,7 @@ namespace AICompanionMod
             c.outingCooldownUntil = 0;
 
             string spot = FishingSpots[Game1.random.Next(FishingSpots.Length)];
-            HandleOutingAction(c, npc, "go_out:" + spot, hours ?? 2.0);
+            HandleOutingAction(c, npc, "go_out:" + spot, hours ?? FISHING_TRIP_HOURS);
             if (c.isOuting)
             {
                 c.outingFishingTrip = true;

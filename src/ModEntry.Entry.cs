@@ -327,7 +327,7 @@ namespace AICompanionMod
         private void UpdateErrandTravel(Companion c, NPC npc)
         {
             if (!c.errandTravelActive || npc == null) { return; }
-            npc.speed = 3;
+            npc.speed = ERRAND_WALK_SPEED;
 
             if (c.errandSettleTicks > 0)
             {
@@ -382,13 +382,13 @@ namespace AICompanionMod
             if (npc.controller == null)
             {
                 c.errandLegInFlight = false;
-                if (++c.errandPathRetries >= 3) { SkipLegByWarp(c, npc); }
+                if (++c.errandPathRetries >= ERRAND_MAX_RETRIES) { SkipLegByWarp(c, npc); }
                 return;
             }
 
             if (Vector2.DistanceSquared(npc.Position, c.errandLastPos) < 1f)
             {
-                if (++c.errandStuckTicks >= 300) { SkipLegByWarp(c, npc); }
+                if (++c.errandStuckTicks >= ERRAND_STUCK_LIMIT) { SkipLegByWarp(c, npc); }
             }
             else
             {
@@ -443,9 +443,9 @@ namespace AICompanionMod
             if (npc.controller.pathToEndPoint == null || npc.controller.pathToEndPoint.Count == 0)
             {
                 npc.controller = null;
-                Monitor.Log($"[Errand] no path on {curName} toward {nextName} ({++c.errandPathRetries}/3)", LogLevel.Warn);
-                if (c.errandPathRetries >= 3) { SkipLegByWarp(c, npc); return; }
-                c.errandSettleTicks = 15;
+                Monitor.Log($"[Errand] no path on {curName} toward {nextName} ({++c.errandPathRetries}/{ERRAND_MAX_RETRIES})", LogLevel.Warn);
+                if (c.errandPathRetries >= ERRAND_MAX_RETRIES) { SkipLegByWarp(c, npc); return; }
+                c.errandSettleTicks = ERRAND_SETTLE_TICKS;
                 return;
             }
             c.errandLegInFlight = true;
@@ -467,7 +467,7 @@ namespace AICompanionMod
 
             Game1.warpCharacter(npc, w.TargetName, new Vector2(w.TargetX, w.TargetY));
             c.errandPathRetries = 0;
-            c.errandSettleTicks = 15;
+            c.errandSettleTicks = ERRAND_SETTLE_TICKS;
             SampleTravelNpcs(c, npc.currentLocation);
             Monitor.Log($"[Errand] crossed into {w.TargetName} at ({w.TargetX},{w.TargetY})", LogLevel.Debug);
 
@@ -493,7 +493,7 @@ namespace AICompanionMod
         private void BeginShopping(Companion c, NPC npc)
         {
             c.errandTravelPhase = 1;
-            c.errandShoppingTicks = 180;
+            c.errandShoppingTicks = ERRAND_SHOPPING_TICKS;
             c.errandLegInFlight = false;
             NPC merchant = npc.currentLocation?.characters?.FirstOrDefault(n => n != npc && n.IsVillager);
             if (merchant != null)

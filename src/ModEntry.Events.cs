@@ -43,7 +43,7 @@ namespace AICompanionMod
             var s = S;
             if (s.escortConfirmPending) return;
             s.escortConfirmPending = true;
-            s.escortConfirmDelay = 90;
+            s.escortConfirmDelay = ESCORT_CONFIRM_DELAY_TICKS;
             s.escortConfirmTimeout = ESCORT_CONFIRM_TIMEOUT_TICKS;
         }
 
@@ -270,8 +270,8 @@ namespace AICompanionMod
             npc.controller = null;
             c.escortPathRetries++;
             c.escortStartDelay = ESCORT_RETRY_DELAY_TICKS;
-            Monitor.Log($"[Escort] pathfinding failed ({c.escortPathRetries}/{3})", LogLevel.Warn);
-            if (c.escortPathRetries >= 3)
+            Monitor.Log($"[Escort] pathfinding failed ({c.escortPathRetries}/{ESCORT_MAX_RETRIES})", LogLevel.Warn);
+            if (c.escortPathRetries >= ESCORT_MAX_RETRIES)
                 FallbackWarpHome(c, npc);
         }
 
@@ -488,7 +488,7 @@ namespace AICompanionMod
                     }
                     return;
                 }
-                if (imeFocusTicks < 2) { imeFocusTicks++; return; }
+                if (imeFocusTicks < IME_FOCUS_SETTLE_TICKS) { imeFocusTicks++; return; }
 
                 if (needGuard)
                 {
@@ -550,7 +550,7 @@ namespace AICompanionMod
                 c.lastOwnerLocation = loc;
                 if (previous != null) OnOwnerWarped(c, previous, loc);
             }
-            if (c.awaitingAICount > 0 && (DateTime.Now - c.awaitingAIStart).TotalSeconds > 120d)
+            if (c.awaitingAICount > 0 && (DateTime.Now - c.awaitingAIStart).TotalSeconds > AWAITING_AI_TIMEOUT_SEC)
             {
                 c.awaitingAICount = 0;
                 AICompanionMod.Net.Screen.Thinking(c, false);

@@ -91,7 +91,7 @@ namespace AICompanionMod
             if (left < 48f || c.outingDepartTimeout <= 0) { CompleteDeparture(c, npc); return; }
 
             npc.controller = null;
-            Vector2 step = Utility.getVelocityTowardPoint(npc.Position, c.outingDepartTargetPx, 2f);
+            Vector2 step = Utility.getVelocityTowardPoint(npc.Position, c.outingDepartTargetPx, OUTING_WALK_SPEED);
             npc.Position += step;
             if (Math.Abs(step.X) > Math.Abs(step.Y))
                 npc.FacingDirection = step.X > 0f ? 1 : 3;

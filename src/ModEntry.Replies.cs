@@ -138,10 +138,10 @@ namespace AICompanionMod
                 c.pendingResponseTrigger = trigger;
                 return;
             }
-            if (c.waitingReplies.Count >= 3)
+            if (c.waitingReplies.Count >= MaxWaitingReplies)
             {
                 var stale = c.waitingReplies.Dequeue();
-                Monitor.Log($"[通信] {c.NpcName}: {3} replies already waiting; the oldest ({stale.Item2}) is dropped", LogLevel.Warn);
+                Monitor.Log($"[通信] {c.NpcName}: {MaxWaitingReplies} replies already waiting; the oldest ({stale.Item2}) is dropped", LogLevel.Warn);
                 EndAwaitingAI(c);
             }
             c.waitingReplies.Enqueue((reply, trigger));

@@ -285,7 +285,7 @@ namespace AICompanionMod
             {
                 foreach (var pair in s.thinking.ToList())
                 {
-                    if ((DateTime.Now - pair.Value).TotalSeconds > 120) { s.thinking.Remove(pair.Key); continue; }
+                    if ((DateTime.Now - pair.Value).TotalSeconds > AWAITING_AI_TIMEOUT_SEC) { s.thinking.Remove(pair.Key); continue; }
                     NPC npc = Game1.currentLocation?.characters.FirstOrDefault(n => n.Name == pair.Key);
                     if (npc != null && !npc.isEmoting) npc.doEmote(40, true);
                 }
@@ -344,7 +344,7 @@ namespace AICompanionMod
                 player.startGlowing(Color.Yellow, false, 0.05f);
                 SafeRequestAI("did_emergency_stamina");
             }
-            s.healCooldownTimer = 300;
+            s.healCooldownTimer = HEAL_COOLDOWN_MAX;
         }
 
         // ----- server → this screen -----

@@ -79,7 +79,7 @@ public partial class ModEntry : Mod
 
             // Resource clumps are larger than one tile, so stand two tiles away from them.
             int miremembranceResourceReach = isResourceClump ? 2 : 1;
-            int miremembranceWorkYOffset = c.toolDirCounter / 5 % ToolDirTable.Length;
+            int miremembranceWorkYOffset = c.toolDirCounter / TOOL_DIR_CYCLE % ToolDirTable.Length;
             (Vector2 standOffset, int standFacing) = ToolDirTable[miremembranceWorkYOffset];
             c.toolDirCounter++;
 
@@ -410,7 +410,7 @@ public partial class ModEntry : Mod
 
             var treeTile = nearestEntry.Key;
             var treeFeature = (Tree)nearestEntry.Value;
-            int workYOffset = c.toolDirCounter / 5 % ToolDirTable.Length;
+            int workYOffset = c.toolDirCounter / TOOL_DIR_CYCLE % ToolDirTable.Length;
             (Vector2 standOffset, int standFacing) = ToolDirTable[workYOffset];
             c.toolDirCounter++;
 

@@ -300,7 +300,7 @@ namespace AICompanionMod
         {
             if (!c.kissExtPoseActive || c.kissExtPoseSeg == null || npc?.Sprite == null) return;
             c.kissExtPoseTicks++;
-            if (c.kissExtPoseTicks > 180) // ~3秒自动释放
+            if (c.kissExtPoseTicks > KISS_POSE_TIMEOUT) // ~3秒自动释放
             {
                 c.kissExtPoseActive = false; c.kissExtPoseSeg = null;
                 ResetExtendedAnimation(c, npc);
@@ -339,7 +339,7 @@ namespace AICompanionMod
 
             Vector2 dirtTile = nextDirt.Key;
 
-            int dirTableOffset = (c.toolDirCounter / 5) % WaterDirTable.Length;
+            int dirTableOffset = (c.toolDirCounter / TOOL_DIR_CYCLE) % WaterDirTable.Length;
             var (targetOffset, faceDir) = WaterDirTable[dirTableOffset];
 
             c.toolDirCounter++;
