@@ -76,7 +76,7 @@ namespace AICompanionMod
         {
             // Flush the "picked up xN" buffer in batches (not while a bubble is still playing)
             c._notificationTimer++;
-            if (c._notificationTimer <= ESCORT_RETRY_DELAY_TICKS) return;
+            if (c._notificationTimer <= 30) return;
             c._notificationTimer = 0;
 
             if (c._notificationBufferCount.Count == 0) return;
@@ -228,7 +228,7 @@ namespace AICompanionMod
         private NPC RefreshNpc(Companion c)
         {
             c._npcCacheTimer++;
-            if (c._npcCacheTimer < ESCORT_RETRY_DELAY_TICKS && c._cachedTargetNPC != null)
+            if (c._npcCacheTimer < 30 && c._cachedTargetNPC != null)
                 return c._cachedTargetNPC;
 
             NPC n = Game1.getCharacterFromName(c.NpcName, mustBeVillager: true, includeEventActors: false);
@@ -539,7 +539,7 @@ namespace AICompanionMod
             c.outingLocationName = targetLocName;
             c.outingStartTime = Game1.timeOfDay;
             int stayHours = (int)Math.Clamp(hours ?? OUTING_DEFAULT_HOURS, 1, 6);
-            c.outingEndTime = Math.Min(Game1.timeOfDay + stayHours * OUTING_COOLDOWN,
+            c.outingEndTime = Math.Min(Game1.timeOfDay + stayHours * 100,
                                        OUTING_CURFEW);
             c.outingEncounterFired = false;
             c.outingSeenNpcs.Clear();
@@ -757,7 +757,7 @@ namespace AICompanionMod
             c.outingPlaceDisplay = placeName;
             c.outingLocationName = place.locName;
             c.outingStartTime = Game1.timeOfDay;
-            c.outingEndTime = Math.Min(Game1.timeOfDay + OUTING_COOLDOWN, OUTING_CURFEW);
+            c.outingEndTime = Math.Min(Game1.timeOfDay + 100, OUTING_CURFEW);
             c.outingEncounterFired = false;
             c.outingSeenNpcs.Clear();
             c.outingDestTile = destTile;
@@ -767,7 +767,7 @@ namespace AICompanionMod
             // Already standing in the shop's own map → she buys right where she stands.
             if (npc.currentLocation?.Name == place.locName)
             {
-                c.outingEndTime = Math.Min(Game1.timeOfDay + FISHING_UNSEEN_CAST_MINUTES, OUTING_CURFEW);
+                c.outingEndTime = Math.Min(Game1.timeOfDay + 10, OUTING_CURFEW);
                 ExecuteErrand(c, task);
                 Screen.SayAbout(c, "outing.errand-on-spot", new { name = c.DisplayName, place = placeName, items = itemList },
                     "LightYellow");

@@ -545,7 +545,7 @@ namespace AICompanionMod
             ResetErrandTravel(c, npc);
             if (warpFallback)
             {
-                c.outingEndTime = Math.Min(Game1.timeOfDay + OUTING_COOLDOWN, OUTING_CURFEW);
+                c.outingEndTime = Math.Min(Game1.timeOfDay + 100, OUTING_CURFEW);
                 CompleteDeparture(c, npc);
             }
             else

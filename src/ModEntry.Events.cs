@@ -462,7 +462,7 @@ namespace AICompanionMod
         public void TriggerGiftSafety()
         {
             S.isGiftingProcessing = true;
-            S.giftIgnoreTimer = WORK_DELAY_NORMAL;
+            S.giftIgnoreTimer = 60;
         }
 
         private void UpdateImeGuard()

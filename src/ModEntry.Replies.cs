@@ -279,7 +279,7 @@ namespace AICompanionMod
                     else if (action == "heal")
                     {
                         AICompanionMod.Net.Screen.Effect(c, "heal", null);
-                        AICompanionMod.Net.Screen.Emote(name, WORK_DELAY);
+                        AICompanionMod.Net.Screen.Emote(name, 20);
                     }
                     else if (action == "water_crops")
                     {
@@ -300,7 +300,7 @@ namespace AICompanionMod
                         }
                         else
                         {
-                            AICompanionMod.Net.Screen.Emote(name, WORK_DELAY);
+                            AICompanionMod.Net.Screen.Emote(name, 20);
                             AICompanionMod.Net.Screen.Say("chat.water-done", new { name = c.DisplayName }, "Gray");
                         }
                     }
@@ -379,7 +379,7 @@ namespace AICompanionMod
                         if (AICompanionMod.Net.Mailbox.Put(c, filteredItem))
                         {
                             AICompanionMod.Net.Screen.Effect(c, "sound", "reward");
-                            AICompanionMod.Net.Screen.Emote(name, WORK_DELAY);
+                            AICompanionMod.Net.Screen.Emote(name, 20);
                             AICompanionMod.Net.Screen.SayAbout(c, "chat.give-gift", new { name = c.DisplayName, item = filteredItem.DisplayName }, "LightYellow");
                         }
                         else Monitor.Log($"[送礼] {c.NpcName} wanted to give {((filteredItem != null) ? filteredItem.DisplayName : null)}, but {Companions.OwnerNameOf(c.Owner)} has no screen to receive it", LogLevel.Debug);
@@ -427,7 +427,7 @@ namespace AICompanionMod
                     switch (action)
                     {
                         case "love":
-                            AICompanionMod.Net.Screen.Emote(name, WORK_DELAY);
+                            AICompanionMod.Net.Screen.Emote(name, 20);
                             break;
                         case "happy":
                             AICompanionMod.Net.Screen.Emote(name, 32);

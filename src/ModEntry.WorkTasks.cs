@@ -385,7 +385,7 @@ public partial class ModEntry : Mod
             c.currentFisher = npc;
             c.fishingTargetTile = waterTile;
             c.fishingFacing = facing;
-            c.fishingTimer = SDGame1.random.Next(300, MagnetRestTicks);
+            c.fishingTimer = SDGame1.random.Next(300, 600);
 
             npc.faceDirection(facing);
             TrySetExtendedPose(c, npc, "fish");
@@ -461,7 +461,7 @@ public partial class ModEntry : Mod
 
         private bool DoOnePettingTask(Companion c, SDNPC npc)
         {
-            if (SDGame1.timeOfDay >= OUTING_LAST_DEPARTURE)
+            if (SDGame1.timeOfDay >= 1900)
                 return false;
 
             SDLocation location = c.Here;
@@ -478,7 +478,7 @@ public partial class ModEntry : Mod
             SDGame1.warpCharacter(npc, location, standTile);
             npc.facePlayer(c.Who);
             TryAnimateWork(npc, 16, 4, 200);
-            Net.Screen.Emote(c.NpcName, WORK_DELAY);
+            Net.Screen.Emote(c.NpcName, 20);
 
             nearestAnimal.pet(c.Who);
             nearestAnimal.makeSound();

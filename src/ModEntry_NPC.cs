@@ -351,7 +351,7 @@ namespace AICompanionMod
             Game1.warpCharacter(npc, location, standTile);
             npc.faceDirection(faceDir);
             if (!TryAnimateExtended(c, npc, "water", 50f))
-                TryAnimateWork(npc, WORK_DELAY, 4, 50f);
+                TryAnimateWork(npc, 20, 4, 50f);
 
             location.playSound("wateringCan");
 
