@@ -63,12 +63,12 @@ namespace AICompanionMod
             int screenId = AICompanionMod.Net.Side.Screen;
             Task.Delay(1000).ContinueWith(_ =>
             {
-                AICompanionMod.Net.GameThread.Run(screenId, (Action)(() =>
+                AICompanionMod.Net.GameThread.Run(screenId, () =>
                 {
                     var live = AICompanionMod.Net.Companions.Get(owner);
                     if (live is not null)
                         RequestFor(live, "location_change", null, moveInfo);
-                }));
+                });
             });
         }
 

@@ -375,7 +375,7 @@ namespace AICompanionMod
             string action = OutingPlaces.ContainsKey(place.ToLower()) ? "go_out:" + place : "hang_out:" + place;
             double? duration = args != null && args.Length > 1 && double.TryParse(args[1], out double parsed)
                 ? parsed
-                : (double?)null;
+                : null;
             HandleOutingAction(c, npc, action, duration);
             if (!c.isOuting)
                 Game1.chatBox.addMessage(I18n.Get("debug.outing-failed", null), Color.Gray);

@@ -28,18 +28,18 @@ namespace AICompanionMod
             try
             {
                 Farmer farmer = c.Who;
-                GameLocation location = ((Character)farmer)?.currentLocation;
+                GameLocation location = farmer?.currentLocation;
                 if (location == null)
                 {
-                    ((Mod)this).Monitor.Log(string.Format("[通信] {0} for {1} skipped: her partner is not in the world", type, c.NpcName), StardewModdingAPI.LogLevel.Debug);
+                    Monitor.Log(string.Format("[通信] {0} for {1} skipped: her partner is not in the world", type, c.NpcName), LogLevel.Debug);
                     return;
                 }
                 string name = c.NpcName;
                 NPC targetNPC = NpcOf(c);
                 string distanceDescription = "Unknown";
-                if (targetNPC != null && (object)((Character)targetNPC).currentLocation == (object)location)
+                if (targetNPC != null && targetNPC.currentLocation == location)
                 {
-                    distanceDescription = ((Vector2.Distance(((Character)targetNPC).Position, ((Character)farmer).Position) < 200f) ? "Close" : "Visible");
+                    distanceDescription = Vector2.Distance(targetNPC.Position, farmer.Position) < 200f ? "Close" : "Visible";
                 }
 
                 string weatherString = "Sunny";
@@ -59,12 +59,12 @@ namespace AICompanionMod
                     dayOfMonth = Game1.dayOfMonth,
                     year = Game1.year,
                     dayOfWeek = dayOfWeek,
-                    isWatering = (location.IsFarm || location.Name.Contains("Greenhouse")) && targetNPC != null && location.terrainFeatures.Pairs.Any(p => p.Value is StardewValley.TerrainFeatures.HoeDirt hd && hd.state.Value == 0 && hd.crop != null && Vector2.Distance(p.Key, ((Character)targetNPC).Tile) < 15f),
+                    isWatering = (location.IsFarm || location.Name.Contains("Greenhouse")) && targetNPC != null && location.terrainFeatures.Pairs.Any(p => p.Value is StardewValley.TerrainFeatures.HoeDirt hd && hd.state.Value == 0 && hd.crop != null && Vector2.Distance(p.Key, targetNPC.Tile) < 15f),
                     isWorking = location.Name.Contains("Barn") || location.Name.Contains("Coop")
                 };
                 var eventData = new
                 {
-                    movementState = ((Character)farmer).isMoving() ? "Moving" : "Standing",
+                    movementState = farmer.isMoving() ? "Moving" : "Standing",
                     playerActivity = c.isWorking ? c.currentWorkType : "Idle",
                     workTypeContext = (type == "work_done") ? (extraData as string) : null,
                     state = stateSnapshot,
@@ -104,13 +104,13 @@ namespace AICompanionMod
                     if (status < 200 || status >= 300)
                     {
                         EndAwaitingAI(c);
-                        ((Mod)this).Monitor.Log($"[通信错误] 服务器回应状态码: {status}", StardewModdingAPI.LogLevel.Error);
+                        Monitor.Log($"[通信错误] 服务器回应状态码: {status}", LogLevel.Error);
                         return;
                     }
                     AIResponse data = null;
                     try { data = JsonConvert.DeserializeObject<AIResponse>(responseString); }
-                    catch (Exception je) { ((Mod)this).Monitor.Log("[通信] 回复不是 JSON: " + je.Message, StardewModdingAPI.LogLevel.Warn); }
-                    ((Mod)this).Monitor.Log("[通信] audioUrl=" + (data?.audioUrl ?? "(null)"), StardewModdingAPI.LogLevel.Info);
+                    catch (Exception je) { Monitor.Log("[通信] 回复不是 JSON: " + je.Message, LogLevel.Warn); }
+                    Monitor.Log("[通信] audioUrl=" + (data?.audioUrl ?? "(null)"), LogLevel.Info);
                     if (data == null)
                     {
                         EndAwaitingAI(c);
@@ -126,7 +126,7 @@ namespace AICompanionMod
             catch (Exception e)
             {
                 EndAwaitingAI(c);
-                ((Mod)this).Monitor.Log("[异常崩溃] RequestAIResponse 发生错误: " + e.Message + "\n" + e.StackTrace, StardewModdingAPI.LogLevel.Error);
+                Monitor.Log("[异常崩溃] RequestAIResponse 发生错误: " + e.Message + "\n" + e.StackTrace, LogLevel.Error);
             }
         }
 
@@ -182,7 +182,7 @@ namespace AICompanionMod
                 if (Game1.timeOfDay >= 2600) return; 
                 
                 Farmer farmer = c.Who;
-                GameLocation playerLoc = ((Character)farmer)?.currentLocation;
+                GameLocation playerLoc = farmer?.currentLocation;
                 if (playerLoc == null) return;
 
                 if (playerLoc.Name.StartsWith("Festival") || HostScreenBusy(c)) return;
@@ -214,9 +214,9 @@ namespace AICompanionMod
 
                 Monitor.Log("[成功] " + name + " 说: " + (fullText ?? "(empty)"), StardewModdingAPI.LogLevel.Info);
 
-                if (!c.isOuting && !c.isParked && (object)((Character)npc).currentLocation != (object)playerLoc)
+                if (!c.isOuting && !c.isParked && npc.currentLocation != playerLoc)
                 {
-                    Game1.warpCharacter(npc, playerLoc, ((Character)farmer).Tile);
+                    Game1.warpCharacter(npc, playerLoc, farmer.Tile);
                 }
 
                 string action = (data.action?.ToLower().Trim() ?? "face_player");
@@ -225,9 +225,8 @@ namespace AICompanionMod
                 // 只有当存在真正的文字回复时，才触发抬头显示和语音
                 if (fullText != null)
                 {
-                    var voiceAudioUrl = data.audioUrl;
                     AICompanionMod.Net.Screen.Line(c, fullText, replyContent, isUrgent, data.TablePrivate);
-                    AICompanionMod.Net.Screen.Voice(c, voiceAudioUrl, data.momentsNotice, data.diagnostic);
+                    AICompanionMod.Net.Screen.Voice(c, data.audioUrl, data.momentsNotice, data.diagnostic);
                     c.speakingUntil = DateTime.Now + AICompanionMod.Net.TableTalk.SayingTime(fullText);
 
                     if (!data.TablePrivate) AICompanionMod.Net.TableTalk.Said(c.Owner, c.DisplayName, fullText, data.TableChain);

@@ -96,8 +96,7 @@ namespace AICompanionMod
                     if (string.IsNullOrWhiteSpace(message) || message.StartsWith("/"))
                         return;
 
-                    IMonitor mon = ModEntry.Instance.Monitor;
-                    mon.Log($"[聊天捕获] {sourceFarmer}: {message.Length} chars{(chatKind == 3 ? ", whispered" : "")}", LogLevel.Debug);
+                    ModEntry.Instance.Monitor.Log($"[聊天捕获] {sourceFarmer}: {message.Length} chars{(chatKind == 3 ? ", whispered" : "")}", LogLevel.Debug);
 
                     ModEntry.Instance.OnTableChat(sourceFarmer, message, chatKind == 3);
                     break;
