@@ -87,23 +87,23 @@ namespace AICompanionMod
         {
             try
             {
-                Type huskMisc = AccessTools.TypeByName("HugsAndKisses.Misc");
-                Type huskKissing = AccessTools.TypeByName("HugsAndKisses.Kissing");
-                if (huskMisc == null || huskKissing == null)
+                Type hnkMisc = AccessTools.TypeByName("HugsAndKisses.Misc");
+                Type hnkKissing = AccessTools.TypeByName("HugsAndKisses.Kissing");
+                if (hnkMisc == null || hnkKissing == null)
                 {
                     Monitor.Log("[KissCompat] Hugs and Kisses not installed; kiss/hug bridge disabled.", LogLevel.Info);
                     return;
                 }
 
-                hnkPlayerKiss = AccessTools.Method(huskKissing, "PlayerNPCKiss");
-                hnkPlayerHug = AccessTools.Method(huskKissing, "PlayerNPCHug");
+                hnkPlayerKiss = AccessTools.Method(hnkKissing, "PlayerNPCKiss");
+                hnkPlayerHug = AccessTools.Method(hnkKissing, "PlayerNPCHug");
 
                 harmony.Patch(
-                    original: AccessTools.Method(huskMisc, "GetKissingFrame"),
+                    original: AccessTools.Method(hnkMisc, "GetKissingFrame"),
                     postfix: new HarmonyMethod(typeof(KissModCompat), nameof(GetKissingFrame_Postfix))
                 );
                 harmony.Patch(
-                    original: AccessTools.Method(huskMisc, "GetFacingRight"),
+                    original: AccessTools.Method(hnkMisc, "GetFacingRight"),
                     postfix: new HarmonyMethod(typeof(KissModCompat), nameof(GetFacingRight_Postfix))
                 );
                 harmony.Patch(
@@ -173,9 +173,9 @@ namespace AICompanionMod
                 : null;
 
             // Apply the companion's kiss pose where it has one.
-            if (npc != null && ModEntry.Instance is { } kissMod)
+            if (npc != null && ModEntry.Instance is { } mod)
             {
-                kissMod.TryApplyKissExtPose(comp, npc);
+                mod.TryApplyKissExtPose(comp, npc);
                 __result = CompanionKissFrame;
                 return;
             }

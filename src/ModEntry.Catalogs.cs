@@ -441,8 +441,8 @@ namespace AICompanionMod
                 for (; ; )
                 {
                     await Task.Delay(1000);
-                    ScreenState tls = this.owner.screenState.GetValueForScreen(0);
-                    bool paused = tls.mirror?.paused ?? false;
+                    ScreenState state = this.owner.screenState.GetValueForScreen(0);
+                    bool paused = state.mirror?.paused ?? false;
                     if (Context.IsWorldReady && !paused)
                     {
                         try

@@ -548,10 +548,10 @@ namespace AICompanionMod
             // If NPC is on the companion's map, walk to the nearest warp first;
             // otherwise depart right away.
             if (npc.currentLocation == c.Here &&
-                TryNearestWarpPx(npc.currentLocation, npc.Position, out Vector2 farmWestPx))
+                TryNearestWarpPx(npc.currentLocation, npc.Position, out Vector2 exitPx))
             {
                 c.outingDeparting = true;
-                c.outingDepartTargetPx = farmWestPx;
+                c.outingDepartTargetPx = exitPx;
                 c.outingDepartTimeout = OUTING_DEPART_TIMEOUT;
             }
             else
@@ -695,10 +695,10 @@ namespace AICompanionMod
             c.outingSeenNpcs.Clear();
             c.outingDestTile = destTile;
 
-            if (npc.currentLocation == c.Here && TryNearestWarpPx(npc.currentLocation, npc.Position, out Vector2 farmWestPx))
+            if (npc.currentLocation == c.Here && TryNearestWarpPx(npc.currentLocation, npc.Position, out Vector2 exitPx))
             {
                 c.outingDeparting = true;
-                c.outingDepartTargetPx = farmWestPx;
+                c.outingDepartTargetPx = exitPx;
                 c.outingDepartTimeout = OUTING_DEPART_TIMEOUT;
             }
             else
@@ -785,10 +785,10 @@ namespace AICompanionMod
             }
 
             if (npc.currentLocation == c.Here &&
-                TryNearestWarpPx(npc.currentLocation, npc.Position, out Vector2 farmWestPx))
+                TryNearestWarpPx(npc.currentLocation, npc.Position, out Vector2 exitPx))
             {
                 c.outingDeparting = true;
-                c.outingDepartTargetPx = farmWestPx;
+                c.outingDepartTargetPx = exitPx;
                 c.outingDepartTimeout = OUTING_DEPART_TIMEOUT;
             }
             else

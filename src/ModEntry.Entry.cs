@@ -428,8 +428,8 @@ namespace AICompanionMod
             {
                 // Physical warps are frequently one-way: walk toward where the next location's warp back to
                 // this one lands, and cross from there.
-                GameLocation target0 = Game1.getLocationFromName(nextName);
-                Warp reverse = target0 != null ? FindBestWarpTo(target0, curName, npc.Tile) : null;
+                GameLocation nextLoc = Game1.getLocationFromName(nextName);
+                Warp reverse = nextLoc != null ? FindBestWarpTo(nextLoc, curName, npc.Tile) : null;
                 if (reverse == null) { AbortErrandTravel(c, npc); return; }
                 target = new Point(reverse.TargetX, reverse.TargetY);
                 endFacing = 0;

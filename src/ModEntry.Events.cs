@@ -112,8 +112,8 @@ namespace AICompanionMod
         private void EscortWarpHome()
         {
             FarmHouse home = Utility.getHomeOfFarmer(Game1.player);
-            Point bed = home.getEntryLocation();
-            Game1.warpFarmer(home.NameOrUniqueName, bed.X, bed.Y, false);
+            Point entry = home.getEntryLocation();
+            Game1.warpFarmer(home.NameOrUniqueName, entry.X, entry.Y, false);
         }
 
         private void AttachEscortLight()
@@ -177,14 +177,14 @@ namespace AICompanionMod
 
         private static Point GetInwardTarget(Warp w, GameLocation loc)
         {
-            int w_ = loc.Map.Layers[0].LayerWidth;
-            int h = loc.Map.Layers[0].LayerHeight;
+            int width = loc.Map.Layers[0].LayerWidth;
+            int height = loc.Map.Layers[0].LayerHeight;
             int x = w.X;
             int y = w.Y;
             if (y <= 1) y = 2;
-            else if (y >= h - 2) y = h - 3;
+            else if (y >= height - 2) y = height - 3;
             if (x <= 1) x = 2;
-            else if (x >= w_ - 2) x = w_ - 3;
+            else if (x >= width - 2) x = width - 3;
             return new Point(x, y);
         }
 

@@ -78,12 +78,12 @@ public partial class ModEntry : Mod
             pickaxe.lastUser = c.Who;
 
             // Resource clumps are larger than one tile, so stand two tiles away from them.
-            int miremembranceResourceReach = isResourceClump ? 2 : 1;
-            int miremembranceWorkYOffset = c.toolDirCounter / TOOL_DIR_CYCLE % ToolDirTable.Length;
-            (Vector2 standOffset, int standFacing) = ToolDirTable[miremembranceWorkYOffset];
+            int resourceReach = isResourceClump ? 2 : 1;
+            int dirTableOffset = c.toolDirCounter / TOOL_DIR_CYCLE % ToolDirTable.Length;
+            (Vector2 standOffset, int standFacing) = ToolDirTable[dirTableOffset];
             c.toolDirCounter++;
 
-            Vector2 standTile = targetTile + new Vector2(standOffset.X * miremembranceResourceReach, standOffset.Y * miremembranceResourceReach);
+            Vector2 standTile = targetTile + new Vector2(standOffset.X * resourceReach, standOffset.Y * resourceReach);
             SDGame1.warpCharacter(npc, location, standTile);
             npc.faceDirection(standFacing);
 
@@ -128,9 +128,9 @@ public partial class ModEntry : Mod
                     if (location.objects.ContainsKey(targetTile))
                     {
                         // The stone survived the hits: grant its drop directly and remove it.
-                        SDItem heldLostDrop = GetCorrectMiningDrop(originalObject);
+                        SDItem drop = GetCorrectMiningDrop(originalObject);
 
-                        AddItemToNPCInventory(c, heldLostDrop);
+                        AddItemToNPCInventory(c, drop);
                         location.objects.Remove(targetTile);
                         location.playSound("stoneCrack");
                         SDGame1.createRadialDebris(location, 14, (int)targetTile.X, (int)targetTile.Y, 6, false);
@@ -333,12 +333,12 @@ public partial class ModEntry : Mod
             }
 
             int minutes = SDUtility.CalculateMinutesBetweenTimes(sinceTime, untilTime ?? SDGame1.timeOfDay);
-            int winks = Math.Max(0, minutes) / FISHING_UNSEEN_CAST_MINUTES;
+            int casts = Math.Max(0, minutes) / FISHING_UNSEEN_CAST_MINUTES;
 
             var landed = new List<(string DisplayName, int Stack)>();
             try
             {
-                for (int i = 0; i < winks; i++)
+                for (int i = 0; i < casts; i++)
                 {
                     if (SDGame1.random.NextDouble() >= FISHING_BITE_CHANCE)
                         continue;
@@ -410,8 +410,8 @@ public partial class ModEntry : Mod
 
             var treeTile = nearestEntry.Key;
             var treeFeature = (Tree)nearestEntry.Value;
-            int workYOffset = c.toolDirCounter / TOOL_DIR_CYCLE % ToolDirTable.Length;
-            (Vector2 standOffset, int standFacing) = ToolDirTable[workYOffset];
+            int dirTableOffset = c.toolDirCounter / TOOL_DIR_CYCLE % ToolDirTable.Length;
+            (Vector2 standOffset, int standFacing) = ToolDirTable[dirTableOffset];
             c.toolDirCounter++;
 
             SDGame1.warpCharacter(npc, location, treeTile + new Vector2(standOffset.X, standOffset.Y));

@@ -209,10 +209,10 @@ namespace AICompanionMod
             // rest expires, and say nothing — the owner already knows.
             if (Game1.ticks < c.magnetRestUntil) return;
 
-            var debriesCollection = npc.currentLocation.debris;
-            for (int i = debriesCollection.Count - 1; i >= 0; i--)
+            var debrisList = npc.currentLocation.debris;
+            for (int i = debrisList.Count - 1; i >= 0; i--)
             {
-                var d = debriesCollection[i];
+                var d = debrisList[i];
                 if (!IsHersToTake(c, npc, d)) continue;
                 
                 foreach (var chunk in d.Chunks)
@@ -234,7 +234,7 @@ namespace AICompanionMod
                             {
                                 AddItemToNPCInventory(c, item);
                                 npc.currentLocation.playSound("coin");
-                                debriesCollection.RemoveAt(i);
+                                debrisList.RemoveAt(i);
                                 break;
                             }
                         }
