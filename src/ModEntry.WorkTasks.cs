@@ -1,14 +1,5 @@
 using Microsoft.Xna.Framework;
 
-using SDFarmer = StardewValley.Farmer;
-using SDNPC = StardewValley.NPC;
-using SDTool = StardewValley.Tool;
-using SDObject = StardewValley.Object;
-using SDLocation = StardewValley.GameLocation;
-using SDItem = StardewValley.Item;
-using SDGame1 = StardewValley.Game1;
-using SDUtility = StardewValley.Utility;
-
 using StardewModdingAPI;
 using StardewValley;
 using StardewValley.Locations;
@@ -26,9 +17,9 @@ public partial class ModEntry : Mod
         // ==================== Mining system ====================
 
         /// <summary>Find and mine one ore, stone or resource clump near the companion.</summary>
-        private bool DoOneMiningTask(Companion c, SDNPC npc)
+        private bool DoOneMiningTask(Companion c, NPC npc)
         {
-            SDLocation location = c.Here;
+            GameLocation location = c.Here;
             if (location is null) return false;
 
             Vector2 targetTile = Vector2.Zero;
@@ -84,7 +75,7 @@ public partial class ModEntry : Mod
             c.toolDirCounter++;
 
             Vector2 standTile = targetTile + new Vector2(standOffset.X * resourceReach, standOffset.Y * resourceReach);
-            SDGame1.warpCharacter(npc, location, standTile);
+            Game1.warpCharacter(npc, location, standTile);
             npc.faceDirection(standFacing);
 
             // Mining pose, falling back to the generic work animation.
@@ -107,19 +98,19 @@ public partial class ModEntry : Mod
                     if (!broke)
                     {
                         Monitor.Log($"[Mine] clump {resourceClumpToMine.parentSheetIndex.Value} survived 10 hits, force-removed", LogLevel.Warn);
-                        SDGame1.createItemDebris(ItemRegistry.Create("(O)390", 2), targetTile * 64f, -1, location);
+                        Game1.createItemDebris(ItemRegistry.Create("(O)390", 2), targetTile * 64f, -1, location);
                     }
 
                     location.resourceClumps.Remove(resourceClumpToMine);
                     location.playSound("stoneCrack");
-                    SDGame1.createRadialDebris(location, 14, (int)targetTile.X, (int)targetTile.Y, 6, false);
+                    Game1.createRadialDebris(location, 14, (int)targetTile.X, (int)targetTile.Y, 6, false);
                 }
                 else
                 {
-                    if (!location.objects.TryGetValue(targetTile, out SDObject targetObject))
+                    if (!location.objects.TryGetValue(targetTile, out StardewValley.Object targetObject))
                         return true;
 
-                    var originalObject = (SDObject)targetObject.getOne();
+                    var originalObject = (StardewValley.Object)targetObject.getOne();
                     for (int i = 0; location.objects.ContainsKey(targetTile) && i < 5; i++)
                     {
                         targetObject.performToolAction(pickaxe);
@@ -128,12 +119,12 @@ public partial class ModEntry : Mod
                     if (location.objects.ContainsKey(targetTile))
                     {
                         // The stone survived the hits: grant its drop directly and remove it.
-                        SDItem drop = GetCorrectMiningDrop(originalObject);
+                        Item drop = GetCorrectMiningDrop(originalObject);
 
                         AddItemToNPCInventory(c, drop);
                         location.objects.Remove(targetTile);
                         location.playSound("stoneCrack");
-                        SDGame1.createRadialDebris(location, 14, (int)targetTile.X, (int)targetTile.Y, 6, false);
+                        Game1.createRadialDebris(location, 14, (int)targetTile.X, (int)targetTile.Y, 6, false);
 
                         if (location is MineShaft mine)
                         {
@@ -158,26 +149,26 @@ public partial class ModEntry : Mod
 
             return true;
         }
-        private SDItem GetCorrectMiningDrop(SDObject obj)
+        private Item GetCorrectMiningDrop(StardewValley.Object obj)
         {
             // 如果物品为空（防止意外）
             if (obj == null) return ItemRegistry.Create("(O)390", 1);
 
             // 1. 751 -> 378
             if (obj.ItemId == "751")
-                return ItemRegistry.Create("(O)378", SDGame1.random.Next(1, 4));
+                return ItemRegistry.Create("(O)378", Game1.random.Next(1, 4));
 
             // 2. 290 -> 380
             if (obj.ItemId == "290")
-                return ItemRegistry.Create("(O)380", SDGame1.random.Next(1, 4));
+                return ItemRegistry.Create("(O)380", Game1.random.Next(1, 4));
 
             // 3. 764 -> 384
             if (obj.ItemId == "764")
-                return ItemRegistry.Create("(O)384", SDGame1.random.Next(1, 4));
+                return ItemRegistry.Create("(O)384", Game1.random.Next(1, 4));
 
             // 4. 765 -> 386
             if (obj.ItemId == "765")
-                return ItemRegistry.Create("(O)386", SDGame1.random.Next(1, 4));
+                return ItemRegistry.Create("(O)386", Game1.random.Next(1, 4));
 
             // 5. 95 -> 909
             if (obj.ItemId == "95")
@@ -217,7 +208,7 @@ public partial class ModEntry : Mod
         }
         // ==================== Fishing ====================
 
-        private bool FindNearestShoreSpot(SDLocation location, Vector2 from, out Vector2 standTile, out Vector2 waterTile, out int facing)
+        private bool FindNearestShoreSpot(GameLocation location, Vector2 from, out Vector2 standTile, out Vector2 waterTile, out int facing)
         {
             standTile = Vector2.Zero;
             waterTile = Vector2.Zero;
@@ -258,7 +249,7 @@ public partial class ModEntry : Mod
         }
 
         /// <summary>Find a water tile adjacent to the NPC. Returns the water tile and facing.</summary>
-        private static bool TryAdjacentWater(SDNPC npc, SDLocation location, out Vector2 waterTile, out int facing)
+        private static bool TryAdjacentWater(NPC npc, GameLocation location, out Vector2 waterTile, out int facing)
         {
             // Check the four neighbouring tiles, starting below the NPC
             waterTile = Vector2.Zero;
@@ -280,7 +271,7 @@ public partial class ModEntry : Mod
         }
 
         /// <summary>Use adjacent water, or warp the NPC to the nearest shore spot.</summary>
-        private bool TryTakeFishingSpot(SDNPC npc, SDLocation location, out Vector2 waterTile, out int facing)
+        private bool TryTakeFishingSpot(NPC npc, GameLocation location, out Vector2 waterTile, out int facing)
         {
             if (TryAdjacentWater(npc, location, out waterTile, out facing))
                 return true;
@@ -288,16 +279,16 @@ public partial class ModEntry : Mod
             if (!FindNearestShoreSpot(location, npc.Tile, out var shoreTile, out waterTile, out facing))
                 return false;
 
-            SDGame1.warpCharacter(npc, location, shoreTile);
+            Game1.warpCharacter(npc, location, shoreTile);
             return true;
         }
 
         /// <summary>Roll one fish from the location's fish table, keeping the
         /// farmer's stamina unchanged. Used while the player is away.</summary>
-        private static SDItem DrawFishAt(SDLocation location, Vector2 waterTile, SDFarmer who)
+        private static Item DrawFishAt(GameLocation location, Vector2 waterTile, Farmer who)
         {
             float savedStamina = who.stamina;
-            SDItem catchItem = location.getFish(
+            Item catchItem = location.getFish(
                 millisecondsAfterNibble: 0.5f,
                 bait: "1",
                 waterDepth: 5,
@@ -318,9 +309,9 @@ public partial class ModEntry : Mod
         /// them straight into the companion's inventory (as if the minigame ran
         /// hands-free). Returns a summary line, or null if nothing was
         /// caught/possible. <paramref name="untilTime"/> defaults to now.</summary>
-        private string LandUnseenCatch(Companion c, SDNPC npc, int sinceTime, int? untilTime = null)
+        private string LandUnseenCatch(Companion c, NPC npc, int sinceTime, int? untilTime = null)
         {
-            SDLocation location = npc?.currentLocation;
+            GameLocation location = npc?.currentLocation;
             if (location is null) return null;
 
             if (!TryAdjacentWater(npc, location, out Vector2 waterTile, out _))
@@ -332,7 +323,7 @@ public partial class ModEntry : Mod
                 }
             }
 
-            int minutes = SDUtility.CalculateMinutesBetweenTimes(sinceTime, untilTime ?? SDGame1.timeOfDay);
+            int minutes = Utility.CalculateMinutesBetweenTimes(sinceTime, untilTime ?? Game1.timeOfDay);
             int casts = Math.Max(0, minutes) / FISHING_UNSEEN_CAST_MINUTES;
 
             var landed = new List<(string DisplayName, int Stack)>();
@@ -340,10 +331,10 @@ public partial class ModEntry : Mod
             {
                 for (int i = 0; i < casts; i++)
                 {
-                    if (SDGame1.random.NextDouble() >= FISHING_BITE_CHANCE)
+                    if (Game1.random.NextDouble() >= FISHING_BITE_CHANCE)
                         continue;
 
-                    SDItem caughtFish = DrawFishAt(location, waterTile, c.Who ?? SDGame1.player) ?? ItemRegistry.Create("(O)168", 1);
+                    Item caughtFish = DrawFishAt(location, waterTile, c.Who ?? Game1.player) ?? ItemRegistry.Create("(O)168", 1);
                     landed.Add((caughtFish.DisplayName, caughtFish.Stack));
                     AddItemToNPCInventory(c, caughtFish);
                 }
@@ -366,12 +357,12 @@ public partial class ModEntry : Mod
         }
 
         /// <summary>Start a fishing task: the assigned NPC casts a rod and waits to be seen.</summary>
-        private bool DoOneFishingTask(Companion c, SDNPC npc)
+        private bool DoOneFishingTask(Companion c, NPC npc)
         {
             if (c.isFishing)
                 return true;
 
-            SDLocation location = npc.currentLocation ?? c.Here;
+            GameLocation location = npc.currentLocation ?? c.Here;
             if (location is null)
                 return false;
 
@@ -385,7 +376,7 @@ public partial class ModEntry : Mod
             c.currentFisher = npc;
             c.fishingTargetTile = waterTile;
             c.fishingFacing = facing;
-            c.fishingTimer = SDGame1.random.Next(300, 600);
+            c.fishingTimer = Game1.random.Next(300, 600);
 
             npc.faceDirection(facing);
             TrySetExtendedPose(c, npc, "fish");
@@ -394,9 +385,9 @@ public partial class ModEntry : Mod
             return true;
         }
 
-        private bool DoOneChoppingTask(Companion c, SDNPC npc)
+        private bool DoOneChoppingTask(Companion c, NPC npc)
         {
-            SDLocation location = c.Here;
+            GameLocation location = c.Here;
             if (location is null || !location.IsOutdoors)
                 return false;
 
@@ -414,7 +405,7 @@ public partial class ModEntry : Mod
             (Vector2 standOffset, int standFacing) = ToolDirTable[dirTableOffset];
             c.toolDirCounter++;
 
-            SDGame1.warpCharacter(npc, location, treeTile + new Vector2(standOffset.X, standOffset.Y));
+            Game1.warpCharacter(npc, location, treeTile + new Vector2(standOffset.X, standOffset.Y));
             npc.faceDirection(standFacing);
             if (!TryAnimateExtended(c, npc, "chop", 150f))
                 TryAnimateWork(npc, 32, 4, 150);
@@ -429,7 +420,7 @@ public partial class ModEntry : Mod
                 }
 
                 location.playSound("axchop");
-                SDGame1.createRadialDebris(location, 12, (int)treeTile.X, (int)treeTile.Y, 4, false);
+                Game1.createRadialDebris(location, 12, (int)treeTile.X, (int)treeTile.Y, 4, false);
             }
             catch (Exception ex)
             {
@@ -443,28 +434,28 @@ public partial class ModEntry : Mod
             // Type 8 (mahogany) and type 7 (mushroom) have their own drops; sap is always added.
             if (treeType == "8")
             {
-                AddItemToNPCInventory(c, ItemRegistry.Create("(O)709", SDGame1.random.Next(8, 11)));
+                AddItemToNPCInventory(c, ItemRegistry.Create("(O)709", Game1.random.Next(8, 11)));
             }
             else if (treeType == "7")
             {
-                string hardwood = SDGame1.random.NextDouble() < 0.5 ? "(O)420" : "(O)422";
-                AddItemToNPCInventory(c, ItemRegistry.Create(hardwood, SDGame1.random.Next(1, 3)));
+                string hardwood = Game1.random.NextDouble() < 0.5 ? "(O)420" : "(O)422";
+                AddItemToNPCInventory(c, ItemRegistry.Create(hardwood, Game1.random.Next(1, 3)));
             }
             else
             {
-                AddItemToNPCInventory(c, ItemRegistry.Create("(O)388", SDGame1.random.Next(12, 17)));
+                AddItemToNPCInventory(c, ItemRegistry.Create("(O)388", Game1.random.Next(12, 17)));
             }
             AddItemToNPCInventory(c, ItemRegistry.Create("(O)92", 1));
 
             return true;
         }
 
-        private bool DoOnePettingTask(Companion c, SDNPC npc)
+        private bool DoOnePettingTask(Companion c, NPC npc)
         {
-            if (SDGame1.timeOfDay >= 1900)
+            if (Game1.timeOfDay >= 1900)
                 return false;
 
-            SDLocation location = c.Here;
+            GameLocation location = c.Here;
             var nearestAnimal = location.animals.Values
                 .Where(a => !a.wasPet.Value)
                 .OrderBy(a => Vector2.Distance(a.Position, npc.Position))
@@ -475,7 +466,7 @@ public partial class ModEntry : Mod
 
             var targetTile = nearestAnimal.Tile;
             var standTile = targetTile + new Vector2(1, 0);
-            SDGame1.warpCharacter(npc, location, standTile);
+            Game1.warpCharacter(npc, location, standTile);
             npc.facePlayer(c.Who);
             TryAnimateWork(npc, 16, 4, 200);
             Net.Screen.Emote(c.NpcName, 20);
