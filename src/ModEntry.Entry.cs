@@ -53,7 +53,7 @@ namespace AICompanionMod
                 World.Gift(npc.Name, giftItem.DisplayName);
             };
 
-            // ---- client networking layer (net*.cs) ----
+            // ---- client networking layer ----
             Companions.Init(Monitor, () => Config.TargetNPCName, () => TargetDisplayName);
             Party.Init(Monitor);
             TableTalk.Init(Monitor);

@@ -627,8 +627,8 @@ namespace AICompanionMod
                     action = "Giving a gift",
                     environment = new { location = c.Here?.Name ?? "Unknown", weather = "Sunny", time = Game1.timeOfDay },
                     state = $"Health: {c.Who?.health}",
-                    interruptState = "Close", // 🌟 新架构：搭载主动权状态
-                    isIdleChat = false,       // 🌟 标记为非闲聊类并发指令
+                    interruptState = "Close", // 搭载主动权状态
+                    isIdleChat = false,       // 标记为非闲聊类并发指令
                     resourceStatus = GetFullResourceSummary(c)
                 };
                 var jGift = JObject.FromObject(giftData);

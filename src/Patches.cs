@@ -23,7 +23,7 @@ using XSObjects = StardewValley.Objects;
 namespace AICompanionMod
 {
     // ---------------------------------------------------------------
-    // 1. Unlimited gift for the companion NPC
+    // Unlimited gift for the companion NPC
     // ---------------------------------------------------------------
     [HarmonyPatch(typeof(StardewValley.NPC), "tryToReceiveActiveObject")]
     public static class UnlimitedGiftPatch
@@ -77,7 +77,7 @@ namespace AICompanionMod
     }
 
     // ---------------------------------------------------------------
-    // 2. Catch party-line chat for the AI party layer
+    // Catch party-line chat for the AI party layer
     // ---------------------------------------------------------------
     [HarmonyPatch(typeof(ChatBox), nameof(ChatBox.receiveChatMessage), new[] { typeof(long), typeof(int), typeof(LocalizedContentManager.LanguageCode), typeof(string) })]
     public static class ChatReceivePatch
@@ -142,7 +142,7 @@ namespace AICompanionMod
     }
     
     // ---------------------------------------------------------------
-// 4. 偷窥行为检测：玩家对话 NPC 时的提示
+// 偷窥行为检测：玩家对话 NPC 时的提示
 // ---------------------------------------------------------------
 [HarmonyPatch(typeof(StardewValley.NPC), nameof(StardewValley.NPC.checkAction),
     new[] { typeof(StardewValley.Farmer), typeof(StardewValley.GameLocation) })]
