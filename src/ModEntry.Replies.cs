@@ -59,7 +59,7 @@ namespace AICompanionMod
                     dayOfMonth = Game1.dayOfMonth,
                     year = Game1.year,
                     dayOfWeek = dayOfWeek,
-                    isWatering = (location.IsFarm || location.Name.Contains("Greenhouse")) && targetNPC != null && location.terrainFeatures.Pairs.Any(p => p.Value is StardewValley.TerrainFeatures.HoeDirt hd && hd.state.Value == 0 && hd.crop != null && Vector2.Distance(p.Key, targetNPC.Tile) < 15f),
+                    isWatering = (location.IsFarm || location.Name.Contains("Greenhouse")) && targetNPC != null && location.terrainFeatures.Pairs.Any(p => p.Value is StardewValley.TerrainFeatures.HoeDirt hd && hd.state.Value == StardewValley.TerrainFeatures.HoeDirt.dry && hd.crop != null && Vector2.Distance(p.Key, targetNPC.Tile) < 15f),
                     isWorking = location.Name.Contains("Barn") || location.Name.Contains("Coop")
                 };
                 var eventData = new
@@ -192,7 +192,7 @@ namespace AICompanionMod
 
                 if (npc == null)
                 {
-                    Monitor.Log("[严重错误] 无法复活 '" + name + "'，请检查 CP 包贴图路径是否为 Characters/" + name, StardewModdingAPI.LogLevel.Error);
+                    Monitor.Log("[严重错误] 无法复活 '" + name + "'，请检查 CP 包贴图路径是否为 Characters/" + name, LogLevel.Error);
                     return;
                 }
 
@@ -212,7 +212,7 @@ namespace AICompanionMod
                     return;
                 }
 
-                Monitor.Log("[成功] " + name + " 说: " + (fullText ?? "(empty)"), StardewModdingAPI.LogLevel.Info);
+                Monitor.Log("[成功] " + name + " 说: " + (fullText ?? "(empty)"), LogLevel.Info);
 
                 if (!c.isOuting && !c.isParked && npc.currentLocation != playerLoc)
                 {
@@ -288,7 +288,7 @@ namespace AICompanionMod
                             hasCrops = playerLoc.terrainFeatures.Values.Any(delegate (StardewValley.TerrainFeatures.TerrainFeature t)
                             {
                                 StardewValley.TerrainFeatures.HoeDirt hd = t as StardewValley.TerrainFeatures.HoeDirt;
-                                return hd != null && hd.state.Value == 0 && hd.crop != null;
+                                return hd != null && hd.state.Value == StardewValley.TerrainFeatures.HoeDirt.dry && hd.crop != null;
                             });
                         }
                         if (hasCrops)
@@ -532,7 +532,7 @@ namespace AICompanionMod
                 if (keyword == "fish" && (catId == -4 || itemType.Contains("fish"))) isMatch = true;
                 if (keyword == "fruit" && catId == -79) isMatch = true;
                 if (keyword == "food" && (catId == -7 || itemType.Contains("cooking"))) isMatch = true;
-                if (keyword == "flower" && catId == -80) isMatch = true;
+                if (keyword == "flower" && catId == StardewValley.Object.flowersCategory) isMatch = true;
 
                 if (isMatch) matchedItemIds.Add(id);
             }
