@@ -115,13 +115,11 @@ namespace AICompanionMod.Net
                 {
                     var key = kind == "character" ? $"Characters/{r.npc}" : $"Portraits/{r.npc}";
                     if (!e.NameWithoutLocale.IsEquivalentTo(key)) continue;
-                    RosterEntry seat = r;
-                    var kind2 = kind;   // capture by value, not by the loop variable
-                    e.LoadFrom(() => Texture(seat, kind2), AssetLoadPriority.Low);
+                    e.LoadFrom(() => Texture(r, kind), AssetLoadPriority.Low);
                     // For a host seat the file is also laid over whatever else
                     // loaded the asset.
                     if (r.host)
-                        e.Edit(a => a.AsImage().ReplaceWith(Texture(seat, kind2)), AssetEditPriority.Late);
+                        e.Edit(a => a.AsImage().ReplaceWith(Texture(r, kind)), AssetEditPriority.Late);
                     return;
                 }
 
