@@ -99,7 +99,7 @@ namespace AICompanionMod
 
             helper.Events.Input.ButtonPressed += this.OnButtonPressed;
             helper.Events.GameLoop.UpdateTicked += this.OnUpdateTicked;
-            helper.ConsoleCommands.Add("entity", I18n.Get("cmd.chat"), new Action<string, string[]>(this.OnChatCommand));
+            helper.ConsoleCommands.Add("entity", I18n.Get("cmd.chat"), this.OnChatCommand);
             helper.Events.GameLoop.DayStarted += this.OnDayStarted;
             helper.Events.GameLoop.DayEnding += this.OnDayEnding;
             helper.Events.GameLoop.TimeChanged += this.OnTimeChanged;
@@ -108,12 +108,12 @@ namespace AICompanionMod
             helper.Events.GameLoop.SaveLoaded += this.OnSaveLoaded;
             helper.Events.Player.InventoryChanged += this.OnInventoryChanged;
 
-            helper.ConsoleCommands.Add("koa_passive", I18n.Get("cmd.passive"), new Action<string, string[]>(this.DebugPassiveCommand));
-            helper.ConsoleCommands.Add("koa_goout", I18n.Get("cmd.goout"), new Action<string, string[]>(this.DebugGoOutCommand));
-            helper.ConsoleCommands.Add("koa_return", I18n.Get("cmd.return"), new Action<string, string[]>(this.DebugReturnCommand));
-            helper.ConsoleCommands.Add("koa_errand", I18n.Get("cmd.errand"), new Action<string, string[]>(this.DebugErrandCommand));
-            helper.ConsoleCommands.Add("koa_gather", I18n.Get("cmd.gather"), new Action<string, string[]>(this.DebugGatherCommand));
-            helper.ConsoleCommands.Add("koa_party", I18n.Get("cmd.party"), new Action<string, string[]>(this.PartyCommand));
+            helper.ConsoleCommands.Add("koa_passive", I18n.Get("cmd.passive"), this.DebugPassiveCommand);
+            helper.ConsoleCommands.Add("koa_goout", I18n.Get("cmd.goout"), this.DebugGoOutCommand);
+            helper.ConsoleCommands.Add("koa_return", I18n.Get("cmd.return"), this.DebugReturnCommand);
+            helper.ConsoleCommands.Add("koa_errand", I18n.Get("cmd.errand"), this.DebugErrandCommand);
+            helper.ConsoleCommands.Add("koa_gather", I18n.Get("cmd.gather"), this.DebugGatherCommand);
+            helper.ConsoleCommands.Add("koa_party", I18n.Get("cmd.party"), this.PartyCommand);
             StartSttPolling();
         }
 
