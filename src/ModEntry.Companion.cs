@@ -569,6 +569,7 @@ namespace AICompanionMod
             if (c.isOuting || npc == null) return;
 
             // a dedicated fishing trip skips the post-outing cooldown
+            int cooldownUntil = c.outingCooldownUntil;
             c.outingCooldownUntil = 0;
 
             string spot = FishingSpots[Game1.random.Next(FishingSpots.Length)];
@@ -578,6 +579,7 @@ namespace AICompanionMod
                 c.outingFishingTrip = true;
                 c.outingPlaceDisplay = I18n.Get("outing.fishing-trip", new { place = I18n.Get("outing.place." + OutingPlaces[spot].display, null) });
             }
+            else c.outingCooldownUntil = cooldownUntil;
         }
 
         // When the player leaves while she is fishing, she stays behind at that water
@@ -665,9 +667,6 @@ namespace AICompanionMod
             NPC npc = NpcOf(c);
             if (npc == null) return;
 
-            // skip the post-outing cooldown
-            c.outingCooldownUntil = 0;
-
             if (Game1.timeOfDay >= OUTING_LAST_DEPARTURE)
             {
                 Screen.SayTo(c, "outing.too-late", new { name = c.DisplayName }, "Gray");
@@ -683,6 +682,8 @@ namespace AICompanionMod
             var gl = Game1.getLocationFromName(place.locName);
             if (gl == null || !TryFindClearTile(gl, out var destTile)) return;
 
+            // skip the post-outing cooldown
+            c.outingCooldownUntil = 0;
             c.gatherTask = task;
             c.isWorking = false;
             c.isFollowing = false;
@@ -722,9 +723,6 @@ namespace AICompanionMod
             NPC npc = NpcOf(c);
             if (npc == null) return;
 
-            // skip the post-outing cooldown
-            c.outingCooldownUntil = 0;
-
             if (Game1.timeOfDay >= OUTING_LAST_DEPARTURE)
             {
                 Screen.SayTo(c, "outing.too-late", new { name = c.DisplayName }, "Gray");
@@ -750,6 +748,8 @@ namespace AICompanionMod
                 return;
             }
 
+            // skip the post-outing cooldown
+            c.outingCooldownUntil = 0;
             c.errandTask = task;
             c.isWorking = false;
             c.isFollowing = false;

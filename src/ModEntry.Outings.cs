@@ -570,7 +570,7 @@ namespace AICompanionMod
             if (!Context.IsWorldReady) return;
 
             IClickableMenu menu = Game1.activeClickableMenu;
-            if (menu != null && !(menu is GameMenu)) return;
+            if (menu != null && !(menu is GameMenu) && !(menu is CraftingPage)) return;
 
             bool crafting = (menu is GameMenu gameMenu && gameMenu.currentTab == GameMenu.craftingTab)
                 || menu is CraftingPage;

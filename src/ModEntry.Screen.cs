@@ -217,7 +217,7 @@ namespace AICompanionMod
                     Friendship f = kvp.Value;
                     if (f == null || IsCompanionName(npcName)) continue;
                     string key = StatusKeyOf(f);
-                    if (key == null) continue;
+                    if (key == null) { c._romanceStatusCache.Remove(npcName); continue; }
                     c._romanceStatusCache.TryGetValue(npcName, out string previous);
                     if (previous == key) continue;
                     c._romanceStatusCache[npcName] = key;
@@ -645,7 +645,7 @@ namespace AICompanionMod
                                             if (sttInterimMessageCount > 0)
                                                 RemoveLastChatMessages(1);
                                             Game1.chatBox.addMessage(interim.text ?? "", Color.Yellow);
-                                            sttInterimMessageCount++;
+                                            sttInterimMessageCount = 1;
                                         });
                                     }
                                 }

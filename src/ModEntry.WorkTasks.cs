@@ -179,9 +179,10 @@ public partial class ModEntry : Mod
             if (obj.ItemId == "536") return ItemRegistry.Create("(O)536", 1);
             if (obj.ItemId == "537") return ItemRegistry.Create("(O)537", 1);
 
-            // 7. 75, 76, 77 -> 536
-            if (obj.ItemId == "75" || obj.ItemId == "76" || obj.ItemId == "77")
-                return ItemRegistry.Create("(O)536", 1);
+            // 7. 75, 76, 77 -> 535, 536, 537
+            if (obj.ItemId == "75") return ItemRegistry.Create("(O)535", 1);
+            if (obj.ItemId == "76") return ItemRegistry.Create("(O)536", 1);
+            if (obj.ItemId == "77") return ItemRegistry.Create("(O)537", 1);
 
             // 8. 816, 817 -> 537
             if (obj.ItemId == "816" || obj.ItemId == "817")
@@ -196,11 +197,11 @@ public partial class ModEntry : Mod
             {
                 if (obj.ItemId == "2") return ItemRegistry.Create("(O)72", 1);
                 if (obj.ItemId == "4") return ItemRegistry.Create("(O)64", 1);
-                if (obj.ItemId == "6") return ItemRegistry.Create("(O)60", 1);
+                if (obj.ItemId == "6") return ItemRegistry.Create("(O)70", 1);
                 if (obj.ItemId == "8") return ItemRegistry.Create("(O)66", 1);
                 if (obj.ItemId == "10") return ItemRegistry.Create("(O)68", 1);
-                if (obj.ItemId == "12") return ItemRegistry.Create("(O)62", 1);
-                if (obj.ItemId == "14") return ItemRegistry.Create("(O)70", 1);
+                if (obj.ItemId == "12") return ItemRegistry.Create("(O)60", 1);
+                if (obj.ItemId == "14") return ItemRegistry.Create("(O)62", 1);
             }
 
             // 兜底：未知的石头或矿石给普通石头

@@ -625,7 +625,7 @@ namespace AICompanionMod
                     giftName = giftName,
                     npcName = npcName,
                     action = "Giving a gift",
-                    environment = new { location = c.Here?.Name ?? "Unknown", weather = "Sunny", time = Game1.timeOfDay },
+                    environment = new { location = c.Here?.Name ?? "Unknown", weather = Game1.isSnowing ? "Snowing" : Game1.isLightning ? "Storming" : Game1.isRaining ? "Raining" : Game1.isDebrisWeather ? "Windy" : "Sunny", time = Game1.timeOfDay },
                     state = $"Health: {c.Who?.health}",
                     interruptState = "Close", // 搭载主动权状态
                     isIdleChat = false,       // 标记为非闲聊类并发指令

@@ -200,8 +200,8 @@ public static class PlayerEmotePatch
             case 12: emoteText = "Angry/Grumpy"; break;
             case 8:  emoteText = "Questioning/Confused"; break;
             case 40: emoteText = "Surprised"; break;
-            case 16: emoteText = "X/Blocked"; break;
-            case 56: emoteText = "Sleeping/Zzz"; break;
+            case 16: emoteText = "Exclamation"; break;
+            case 56: emoteText = "Music Note"; break;
             case 52: emoteText = "Cash/Money"; break;
             default: emoteText = $"Emote ID {whichEmote}"; break;
         }

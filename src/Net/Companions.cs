@@ -372,7 +372,7 @@ namespace AICompanionMod.Net
             // KOA twice: a seat already holds the name but not that look.
             var other = ByNpc(name);
             if (other != null && other.Owner != owner)
-                name += "_" + Hex(owner).Substring(0, 4);
+                name += "_" + Hex(owner).Substring(12);
             return name;
         }
 
@@ -412,7 +412,7 @@ namespace AICompanionMod.Net
                     look = null;
                 }
                 look = string.IsNullOrEmpty(look) ? LookOf(friend) : look;
-                c = new Companion(nextFake++, NameFor(look, 0), isHostOwn: false, carrier: Side.Me, friend: friend)
+                c = new Companion(nextFake, NameFor(look, nextFake++), isHostOwn: false, carrier: Side.Me, friend: friend)
                 { Look = look, DisplayName = string.IsNullOrEmpty(companion) ? friend : companion, OwnerName = friend };
             }
             else if (!string.IsNullOrEmpty(companion)) c.DisplayName = companion;

@@ -18,7 +18,7 @@ namespace Host
     {
         private static readonly string Help =
             "lines: <console command> | chat <text> | whisper <text> | key <SButton> | click <x> <y> | answer <n> | gift <npc> <itemId> | talk <npc> | emote <id> | kiss <npc> | garbage"
-            + " | trash <itemId> [n] | hit <tool> <npc> | craft <itemId> | ship <itemId> [n] | find <itemId> [n] | place <itemId> | warp <location> [x y] | move <x> <y> | bed | time <hhmm>"
+            + " | trash <itemId> [n] | hit <tool> <npc> | craft <itemId> [bench] | ship <itemId> [n] | find <itemId> [n] | place <itemId> | warp <location> [x y] | move <x> <y> | bed | time <hhmm>"
             + " | sleep | hp <n> | stamina <n> | dance <npc> | gmcm [option value] | join <name> [modVersion|none] | leave <name> | as <name> <line> | wait <seconds> | show | quit";
 
         public void Do(string line)
@@ -79,7 +79,7 @@ namespace Host
                         tool.DoFunction(target.currentLocation, (int)target.Position.X, (int)target.Position.Y, 1, me);
                         break;
                     case "craft":
-                        Game1.activeClickableMenu = new GameMenu(GameMenu.craftingTab);
+                        Game1.activeClickableMenu = w.Length > 2 && w[2] == "bench" ? new CraftingPage() : new GameMenu(GameMenu.craftingTab);
                         me.addItemToInventory(ItemRegistry.Create(w[1]));
                         break;
                     case "ship":

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using StardewValley;
 using StardewValley.GameData.Objects;
 using Xunit;
@@ -21,6 +22,15 @@ namespace AICompanionMod.Tests
             Assert.Contains("I'm back from my outing. the beach (Beach), 6:00~10:00, villagers around: Elliott", brain);
             Assert.Contains("[chat] Koa heads out: visiting Abigail.", game);
             Assert.Contains("I'm back from my outing. visiting Abigail (Town), 11:00~11:00, villagers around: Lewis, Abigail", brain);
+        }
+
+        // a fishing trip or a gathering refused down in the mine leaves her rest after the outing as it was
+        [Fact]
+        public void ARefusedTripKeepsHerRestAfterAnOuting()
+        {
+            var (game, _) = Play.Lines("warp Farm\nkoa_goout beach\nwait 1\nkoa_return\nwait 3\nwarp UndergroundMine1\nchat !fish\nwait 3\nkoa_gather coal 4\nwarp Farm\nkoa_goout beach");
+            Assert.Equal(2, Regex.Matches(game, @"\[chat\] Koa can't leave from down here underground\.").Count);
+            Assert.Contains("[chat] Koa just got back; she wants to rest a little before going out again.", game);
         }
 
         [Fact]

@@ -101,6 +101,14 @@ namespace AICompanionMod.Tests
             Assert.Contains("hp 60/100 stamina 140", game);
         }
 
+        // a workbench opens the crafting page alone, not the game menu
+        [Fact]
+        public void CraftingAtAWorkbenchIsNoticed()
+        {
+            var (game, _) = Play.Lines("wait 2.5\nclick 400 500\ncraft (O)645 bench\nwait 1");
+            Assert.Contains("[chat] Koa: I noticed: player crafted (Iridium Sprinkler)", game);
+        }
+
         // How a reply's action is read: which ones are physical (end an outing) and which send her off (end parking).
         [Theory]
         [InlineData("errand:buy:pierre:parsnip:3", true, true)]
@@ -137,5 +145,31 @@ namespace AICompanionMod.Tests
 
         private static object Private(string method, object on, params object[] args)
             => typeof(ModEntry).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).Invoke(on, args);
+    }
+
+    [Collection("Game1 alone")]
+    public class RomanceRuleTests
+    {
+        // dating, back to friends, dating again: the second start is news too
+        [Fact]
+        public void DatingAgainAfterABreakUpIsNoticed()
+        {
+            Game1.Screens.Clear();
+            Game1.MasterPlayer = new Farmer("Farmer", 7);
+            Game1.Screens.Add(new StardewValley.ScreenState { Id = 0, player = Game1.MasterPlayer });
+            Game1.ScreenId = 0;
+            StardewModdingAPI.Context.IsWorldReady = true;
+            var c = new Companion(7, "koa", true, 7, null);
+            var f = new Friendship { Status = FriendshipStatus.Dating };
+            Game1.MasterPlayer.friendshipData["Abigail"] = f;
+            void Scan(bool first) => typeof(ModEntry).GetMethod("ScanRomanceChanges", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new ModEntry(), new object[] { c, first });
+
+            Scan(true);
+            f.Status = FriendshipStatus.Friendly;
+            Scan(false);
+            f.Status = FriendshipStatus.Dating;
+            Scan(false);
+            Assert.Equal("npc_dating_start", Assert.Single(c._pendingRomanceEvents).Key);
+        }
     }
 }

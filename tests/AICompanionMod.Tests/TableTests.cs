@@ -34,6 +34,13 @@ namespace AICompanionMod.Tests
             Assert.DoesNotContain("hi Bea", later);   // neither the whisper nor Koa's answer to it is among the lines Bea hears
         }
 
+        [Fact]
+        public void FakeOwnersWithOneLookEachGetAnNpcOfTheirOwn()
+        {
+            var (game, _) = Play.Lines("koa_party fake Ann Bea 0123456789\nkoa_party fake Bob Cy 0123456789\nkoa_party fake Dan Di 0123456789\nwait 1\nshow");
+            Assert.Contains("roster on Farmer's screen: koa (Farmer), koa_0123456789 (Ann), koa_0123456789_0002 (Bob), koa_0123456789_0003 (Dan)", game);
+        }
+
         // ------------------------------------------------------------ the rule
 
         /// <summary>Koa (seat 1, Farmer's) and Bea (seat 2, Ann's).</summary>

@@ -48,5 +48,20 @@ namespace AICompanionMod.Tests
             Assert.Contains("[debris] Parsnip x1 quality 2 at Farm (10,12)", game);
             Assert.Contains("[debris] Parsnip x1 at Farm (11,12)", game);
         }
+
+        // a node that outlasts her hits gives its own geode or gem
+        [Fact]
+        public void ANodeGivesItsOwnGeodeOrGem()
+        {
+            JObject world = JObject.Parse(File.ReadAllText(Path.Combine(Play.Root, "stubs/Host/world.json")));
+            world["objects"]["75"] = JObject.FromObject(new { Name = "Geode Stone", Price = 0, Category = -999, Type = "Basic" });
+            world["objects"]["6"] = JObject.FromObject(new { Name = "Jade Node", Price = 0, Category = -999, Type = "Basic" });
+            world.SelectToken("$.locations[?(@.name=='Farm')]")["objects"] = JArray.FromObject(new[] { new { tile = new[] { 25, 8 }, id = "(O)75" }, new { tile = new[] { 26, 8 }, id = "(O)6" } });
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, world.ToString());
+            var (game, _) = Play.Lines("warp Farm 23 8\nchat !mine_rocks\nwait 5\nshow", $"--world \"{file}\"");
+            File.Delete(file);
+            Assert.Contains("[show] backpack KOA.CompanionBackpack: Wood x12, Parsnip x2, Geode x1, Jade x1", game);
+        }
     }
 }

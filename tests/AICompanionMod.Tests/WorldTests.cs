@@ -32,8 +32,10 @@ namespace AICompanionMod.Tests
         [Fact]
         public void AnEmoteIsNoticed()
         {
-            var (game, brain) = Play.Lines("emote 12\nwait 3");
+            var (game, brain) = Play.Lines("emote 12\nwait 3\nkey Escape\nemote 56\nwait 3\nkey Escape\nemote 16\nwait 3");
             Assert.Contains("type=player_emote characterName=koa customContent='Angry/Grumpy'", brain);
+            Assert.Contains("customContent='Music Note'", brain);
+            Assert.Contains("customContent='Exclamation'", brain);
             Assert.Contains("[chat] Koa: I noticed: player emote. \"Angry/Grumpy\"", game);
         }
 
